@@ -220,7 +220,7 @@ namespace MeldeRia
                 var raiz = z.Entries.FirstOrDefault(x => x.Name.Equals("Content Manager.exe", StringComparison.OrdinalIgnoreCase));
                 if (raiz == null) { File.Delete(zip); return Mal("El zip de Content Manager no trae «Content Manager.exe» (vuelve a intentarlo)"); }
                 Directory.CreateDirectory(CmDir);
-                var dir = Path.GetFullPath(CmDir).TrimEnd('\\') + "\\";
+                var dir = Path.GetFullPath(CmDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 var carpeta = raiz.FullName.Substring(0, raiz.FullName.Length - raiz.Name.Length);
                 foreach (var e in z.Entries)
                 {

@@ -47,7 +47,7 @@ namespace MeldeRia
         private static int enviados = 0;
 
         /// Juegos soportados: id steam, carpeta del juego, proceso, plugin.
-        private static readonly Dictionary<string, string[]> JUEGOS = new Dictionary<string, string[]>
+        internal static readonly Dictionary<string, string[]> JUEGOS = new Dictionary<string, string[]>
         {
             { "ets2", new[] { "227300", "Euro Truck Simulator 2",  "eurotrucks2", "eut2" } },
             { "ats",  new[] { "270880", "American Truck Simulator", "amtrucks",   "ats"  } },
@@ -284,7 +284,7 @@ namespace MeldeRia
             catch { return null; }
         }
 
-        private static string CarpetaJuego(string j)
+        internal static string CarpetaJuego(string j)
         {
             var bibliotecas = new List<string>();
             string steam = SteamPath();
@@ -316,7 +316,7 @@ namespace MeldeRia
                 : Path.Combine(dir, "bin", "win_x64", "plugins", "misania_online.dll");
         }
 
-        private static bool Abierto(string j)
+        internal static bool Abierto(string j)
         {
             try { return Process.GetProcessesByName(JUEGOS[j][2]).Length > 0; }
             catch { return false; }

@@ -59,6 +59,22 @@ namespace MeldeRia
             catch { }
         }
 
+        // La otra mitad: vuelve a donde estaba si eso cae en alguna pantalla; si no, queda centrada.
+        void RestaurarVentana()
+        {
+            try
+            {
+                if (!motor.Config.ContainsKey("ventana")) return;
+                int[] v = Convert.ToString(motor.Config["ventana"]).Split(',').Select(int.Parse).ToArray();
+                var r = new Rectangle(v[0], v[1], v[2], v[3]);
+                if (!Screen.AllScreens.Any(p => p.WorkingArea.IntersectsWith(r))) return;
+                StartPosition = FormStartPosition.Manual;
+                Bounds = r;
+                if (v[4] == 1) WindowState = FormWindowState.Maximized;
+            }
+            catch { }
+        }
+
         // Pantalla completa sin bordes; al salir se vuelve al borde y al estado de antes.
         public bool PantallaCompleta(bool on)
         {

@@ -80,9 +80,9 @@ namespace MeldeRia
 
         public static void Extraer(string zip, string destino)
         {
-            // The trailing backslash stops a sibling folder such as "game2" from passing the
+            // The trailing separator stops a sibling folder such as "game2" from passing the
             // prefix check for "game".
-            string baseFull = Path.GetFullPath(destino).TrimEnd('\\') + "\\";
+            string baseFull = Path.GetFullPath(destino).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (var archive = ZipFile.OpenRead(zip))
                 foreach (ZipArchiveEntry e in archive.Entries)
                 {

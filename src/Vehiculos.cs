@@ -136,7 +136,9 @@ namespace MeldeRia
 
         // El juego escribe el SII cifrado: cabecera, IV de 16 bytes en la posición 36 y,
         // desde la 56, datos AES-CBC con zlib dentro.
-        static readonly byte[] CLAVE = new byte[32]; // los 32 bytes de la clave AES del formato
+        static readonly byte[] CLAVE = { // los 32 bytes de la clave AES del formato
+            0x2a, 0x5f, 0xcb, 0x17, 0x91, 0xd2, 0x2f, 0xb6, 0x02, 0x45, 0xb3, 0xd8, 0x36, 0x9e, 0xd0, 0xb2,
+            0xc2, 0x73, 0x71, 0x56, 0x3f, 0xbf, 0x1f, 0x3c, 0x9e, 0xdf, 0x6b, 0x11, 0x82, 0x5a, 0x5d, 0x0a };
 
         // Tamaño (bytes) de cada tipo fijo del BSII.
         static readonly Dictionary<int, int> FIJO = new Dictionary<int, int>
