@@ -1,0 +1,117 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MeldeRia.Pruebas
+{
+    // La página de las pruebas: escribe en la entrada que lee el sustituto de WebView2 y recoge lo
+    // que la ventana le manda por la salida, como hace la página de verdad.
+    public sealed class Puente : IDisposable
+    {
+        public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        static readonly BlockingCollection<string> entrada = new BlockingCollection<string>();
+        static readonly List<Dictionary<string, object>> recibidos = new List<Dictionary<string, object>>();
+        static int siguiente = 1000;
+        internal RushForm Ventana;
+
+        static Puente() { Console.SetIn(new Lector()); Console.SetOut(new Escritor()); }
+
+        public Puente()
+        {
+            Environment.SetEnvironmentVariable("MISANIA_PUENTE", "1");
+            Ui.En(() => { Ventana = new RushForm(false); Ventana.Show(); });
+            // La ventana avisa de la actualización en cuanto la página está cargada.
+            Esperar(m => m.ContainsKey("evento") && Equals(m["evento"], "actualizacion"), 90);
+        }
+
+        public object Pedir(string accion, object datos = null, int segundos = 60)
+        {
+            int id = Interlocked.Increment(ref siguiente);
+            entrada.Add(Json.Serialize(new Dictionary<string, object> { { "id", id }, { "accion", accion }, { "datos", datos ?? new Dictionary<string, object>() } }));
+            return Esperar(m => Equals(m["id"], id) && !m.ContainsKey("evento"), segundos)["datos"];
+        }
+
+        public Dictionary<string, object> Esperar(Func<Dictionary<string, object>, bool> condicion, int segundos)
+        {
+            DateTime fin = DateTime.Now.AddSeconds(segundos);
+            lock (recibidos)
+                while (true)
+                {
+                    var m = recibidos.FirstOrDefault(condicion);
+                    if (m != null) { recibidos.Remove(m); return m; }
+                    TimeSpan falta = fin - DateTime.Now;
+                    if (falta <= TimeSpan.Zero) throw new TimeoutException("sin respuesta de la ventana");
+                    Monitor.Wait(recibidos, falta);
+                }
+        }
+
+        public static Dictionary<string, object> D(object o) { return (Dictionary<string, object>)o; }
+
+        public void Dispose() { Ui.En(Ventana.Close); }
+
+        class Lector : TextReader
+        {
+            public override string ReadLine() { return entrada.Take(); }
+        }
+
+        class Escritor : TextWriter
+        {
+            readonly StringBuilder linea = new StringBuilder();
+            public override Encoding Encoding { get { return Encoding.UTF8; } }
+            public override void Write(char c)
+            {
+                if (c != '\n') { linea.Append(c); return; }
+                string t = linea.ToString().Trim();
+                linea.Clear();
+                Dictionary<string, object> m = null;
+                try { m = Json.Deserialize<Dictionary<string, object>>(t); } catch { }
+                if (m == null || !m.ContainsKey("id")) return;
+                lock (recibidos) { recibidos.Add(m); Monitor.PulseAll(recibidos); }
+            }
+        }
+    }
+
+    // El hilo de las ventanas: uno solo para todo el proceso (Mono lleva las continuaciones
+    // async de Windows Forms al primer hilo que crea un control).
+    static class Ui
+    {
+        static readonly Control control = Crear();
+
+        static Control Crear()
+        {
+            Control c = null;
+            var listo = new ManualResetEventSlim();
+            var h = new Thread(() => { var x = new Control(); var _ = x.Handle; c = x; listo.Set(); Application.Run(); }) { IsBackground = true };
+            h.SetApartmentState(ApartmentState.STA);
+            h.Start();
+            listo.Wait();
+            return c;
+        }
+
+        public static void En(Action a) { control.Invoke(a); }
+        public static T En<T>(Func<T> f) { return (T)control.Invoke(f); }
+
+        // Espera, atendiendo la ventana, a que la condición dé algo.
+        public static T Esperar<T>(Func<T> f, int segundos = 30) where T : class
+        {
+            for (DateTime fin = DateTime.Now.AddSeconds(segundos); DateTime.Now < fin; Thread.Sleep(50))
+            {
+                T r = En(f);
+                if (r != null) return r;
+            }
+            return null;
+        }
+    }
+
+    [CollectionDefinition("puente")]
+    public class ColeccionPuente : ICollectionFixture<Puente> { }
+}
