@@ -54,7 +54,7 @@ namespace MeldeRia
                 MisaniaOnline.Salir().Wait(5000);
                 cerrojo.Unlock(0, 1);
             }
-            if (Reiniciar) Process.Start(Application.ExecutablePath);
+            if (Reiniciar) Process.Start(new ProcessStartInfo(Application.ExecutablePath) { UseShellExecute = false });
         }
 
         static void DarPermisos(string carpeta)

@@ -27,15 +27,19 @@ namespace MeldeRia.Pruebas
 
         public Puente()
         {
+            Sustituto.Iniciar();
             Environment.SetEnvironmentVariable("MISANIA_PUENTE", "1");
             Ui.En(() => { Ventana = new RushForm(false); Ventana.Show(); });
             // La ventana avisa de la actualización en cuanto la página está cargada.
             Esperar(m => m.ContainsKey("evento") && Equals(m["evento"], "actualizacion"), 90);
         }
 
+        // El id de la última petición, para sus eventos.
+        public int Ultima;
+
         public object Pedir(string accion, object datos = null, int segundos = 60)
         {
-            int id = Interlocked.Increment(ref siguiente);
+            int id = Ultima = Interlocked.Increment(ref siguiente);
             entrada.Add(Json.Serialize(new Dictionary<string, object> { { "id", id }, { "accion", accion }, { "datos", datos ?? new Dictionary<string, object>() } }));
             return Esperar(m => Equals(m["id"], id) && !m.ContainsKey("evento"), segundos)["datos"];
         }
@@ -52,6 +56,17 @@ namespace MeldeRia.Pruebas
                     if (falta <= TimeSpan.Zero) throw new TimeoutException("sin respuesta de la ventana");
                     Monitor.Wait(recibidos, falta);
                 }
+        }
+
+        // Los eventos que la última petición ha ido mandando, por orden.
+        public List<Dictionary<string, object>> Eventos()
+        {
+            lock (recibidos)
+            {
+                var r = recibidos.Where(m => Equals(m["id"], Ultima) && m.ContainsKey("evento")).ToList();
+                recibidos.RemoveAll(r.Contains);
+                return r;
+            }
         }
 
         public static Dictionary<string, object> D(object o) { return (Dictionary<string, object>)o; }

@@ -1,0 +1,51 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Microsoft.Win32;
+
+namespace MeldeRia.Pruebas
+{
+    // El sustituto de los servidores de fuera (stubs/servidor) en 127.0.0.1:3128, el proxy de las
+    // pruebas, con una copia de su contenido que cada prueba puede cambiar; y un Assetto Corsa de
+    // prueba en una biblioteca de Steam de prueba.
+    static class Sustituto
+    {
+        public static readonly string Raiz = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+        public static readonly string Contenido = Path.Combine(Path.GetTempPath(), "melderia-contenido-" + Guid.NewGuid().ToString("N"));
+        public static readonly string Steam = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "steam");
+        public static readonly string Ac = Path.Combine(Steam, "steamapps", "common", "assettocorsa");
+        static Process proceso;
+
+        public static void Iniciar()
+        {
+            lock (Contenido)
+            {
+                if (proceso != null) return;
+                Copiar(Path.Combine(Raiz, "stubs", "servidor", "contenido"), Contenido);
+                if (Directory.Exists(Steam)) Directory.Delete(Steam, true);
+                Directory.CreateDirectory(Path.Combine(Ac, "content", "cars", "ks_mazda_mx5_cup"));
+                Directory.CreateDirectory(Path.Combine(Ac, "content", "tracks"));
+                File.WriteAllText(Path.Combine(Ac, "acs.exe"), "");
+                using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam")) k.SetValue("SteamPath", Steam);
+                string dll = Path.Combine(Raiz, "stubs", "servidor", "bin", "Debug", "net10.0", "Servidor.dll");
+                proceso = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --puerto 3128 --contenido \"" + Contenido + "\" --padre " + Process.GetCurrentProcess().Id) { UseShellExecute = false, RedirectStandardOutput = true });
+                var escucha = new ManualResetEventSlim();
+                proceso.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("Sustituto escuchando")) escucha.Set(); };
+                proceso.BeginOutputReadLine();
+                if (!escucha.Wait(30000)) throw new Exception("el sustituto no arrancó (¿el puerto 3128 ocupado?)");
+            }
+        }
+
+        public static void Copiar(string origen, string destino)
+        {
+            Directory.CreateDirectory(destino);
+            foreach (string f in Directory.GetFiles(origen, "*", SearchOption.AllDirectories))
+            {
+                string d = Path.Combine(destino, f.Substring(origen.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(d));
+                File.Copy(f, d, true);
+            }
+        }
+    }
+}
