@@ -84,8 +84,8 @@ namespace MeldeRia
             //    está abierto.
             try
             {
-                var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess");
-                object u = k == null ? null : k.GetValue("ActiveUser");
+                object u;
+                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess")) u = k == null ? null : k.GetValue("ActiveUser");
                 // ActiveUser holds the 32-bit account number. Adding STEAM64_BASE turns it into a
                 // SteamID64, so 1 gives 76561197960265729. The (uint) cast makes a DWORD above
                 // int.MaxValue, which arrives as a negative int, count as unsigned. Zero means no

@@ -123,7 +123,7 @@ namespace MeldeRia
             int regPid = 0, activeUser = 0;
             try
             {
-                RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess");
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess"))
                 if (k != null)
                 {
                     object pid = k.GetValue("pid"), au = k.GetValue("ActiveUser");
