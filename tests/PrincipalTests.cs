@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace MeldeRia.Pruebas
@@ -18,7 +20,7 @@ namespace MeldeRia.Pruebas
             return p;
         }
 
-        static IEnumerable<Control> Todos(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Todos(x))); }
+        static IEnumerable<Control> Todos(Control c) { return Ui.Todos(c); }
         static ListView Lista(Principal p, string columna) { return Ui.En(() => Todos(p).OfType<ListView>().First(l => l.Columns[0].Text == columna)); }
         static List<string[]> Filas(ListView l) { return Ui.En(() => l.Items.Cast<ListViewItem>().Select(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()).ToList()); }
         static void Pulsar(Principal p, string texto) { Ui.En(() => Todos(p).OfType<Button>().First(b => b.Text == texto).PerformClick()); }
@@ -84,6 +86,78 @@ namespace MeldeRia.Pruebas
                 Assert.Contains("; cambiado", File.ReadAllText(Path.Combine(Sustituto.Ac, "content", "cars", "melderia_r34", "data", "car.ini")));
             }
             finally { File.WriteAllText(carIni, antes); Ui.En(p.Close); }
+        }
+    
+        [Fact]
+        public void JugarOfreceLoQueFaltaYEntraConSteamListo()
+        {
+            Sustituto.Iniciar();
+            Sustituto.CerrarSteam();
+            string cm = @"Software\Classes\acmanager\shell\open\command";
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\acmanager", false);
+            string gt86 = Path.Combine(Sustituto.Ac, "content", "cars", "melderia_gt86");
+            if (Directory.Exists(gt86)) Directory.Delete(gt86, true);
+            var p = Abrir();
+            try
+            {
+                var jugar = Ui.Esperar(() => Todos(p).OfType<Button>().FirstOrDefault(x => x.Text == "JUGAR" && x.Enabled));
+                Assert.NotNull(Ui.Esperar(() => Filas(Lista(p, "Contenido")).Count == 3 ? "" : null));
+                // Con descargas pendientes, las ofrece primero (desde la página de servidores).
+                Ui.En(() => Todos(p).OfType<Button>().First(b => b.Text.Trim() == "Servidores").PerformClick());
+                Ui.Despues(jugar.PerformClick);
+                Assert.Equal("MeldeRia", Ui.Contestar(DialogResult.Yes));
+                Assert.NotNull(Ui.Esperar(() => File.Exists(Path.Combine(gt86, ".melderia_version")) ? "" : null, 60));
+                Assert.True(Ui.En(() => Lista(p, "Contenido").Parent.Visible));
+                // Sin Content Manager, ofrece su página.
+                Ui.En(() => Todos(p).OfType<Button>().First(b => b.Text.Trim() == "Servidores").PerformClick());
+                Ui.Despues(jugar.PerformClick);
+                Assert.Equal("MeldeRia", Ui.Contestar(DialogResult.No));
+                Assert.Equal(0, Sustituto.PidSteam());
+                // Con todo, entra en cuanto Steam está listo (y abre Steam para ello).
+                using (var k = Registry.CurrentUser.CreateSubKey(cm)) k.SetValue("", "\"Content Manager.exe\" \"%1\"");
+                Ui.En(jugar.PerformClick);
+                Assert.True(Sustituto.Esperar(() => Sustituto.PidSteam() != 0));
+            }
+            finally
+            {
+                Ui.En(p.Close);
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\acmanager", false);
+                Sustituto.CerrarSteam();
+            }
+        }
+    
+        // El vigilante de la ventana sencilla, en el programa de verdad con su propia carpeta personal.
+        [Fact]
+        public void TrasUnReinicioEnElServidorVuelveAEntrar()
+        {
+            Sustituto.Iniciar();
+            Sustituto.CerrarJuego();
+            string casa = Path.Combine(Path.GetTempPath(), "melderia-casa-" + Guid.NewGuid().ToString("N"));
+            Sustituto.Copiar(Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".mono", "registry", "CurrentUser", "software", "valve", "steam"),
+                Path.Combine(casa, ".mono", "registry", "CurrentUser", "software", "valve", "steam"));
+            string sesion = Path.Combine(casa, ".mono", "registry", "CurrentUser", "software", "valve", "steam", "activeprocess", "values.xml");
+            File.Delete(sesion);
+            string log = Path.Combine(casa, ".local", "share", "MISANIA RUSH", "launcher.log");
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MeldeRia.exe") + "\"") { UseShellExecute = false };
+            psi.EnvironmentVariables["HOME"] = casa;
+            psi.EnvironmentVariables.Remove("MISANIA_PUENTE");
+            var launcher = Process.Start(psi);
+            try
+            {
+                Assert.True(Sustituto.Esperar(() => File.Exists(log), 60));
+                string race = Path.Combine(casa, "Assetto Corsa", "cfg", "race.ini");
+                Directory.CreateDirectory(Path.GetDirectoryName(race));
+                File.WriteAllText(race, "[RESTART]\nACTIVE=1\n[REMOTE]\nACTIVE=1\nSERVER_IP=203.0.113.10\nSERVER_HTTP_PORT=8081\n");
+                // Vuelve a entrar: primero abre Steam (con su carpeta personal) y espera su sesión.
+                Assert.True(Sustituto.Esperar(() => File.Exists(sesion) && !File.ReadAllText(sesion).Contains(">0<")));
+            }
+            finally
+            {
+                launcher.Kill();
+                var cerrar = new ProcessStartInfo(Path.Combine(Sustituto.Steam, "steam.exe"), "-shutdown") { UseShellExecute = false };
+                cerrar.EnvironmentVariables["HOME"] = casa;
+                Process.Start(cerrar).WaitForExit();
+            }
         }
     }
 }

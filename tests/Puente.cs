@@ -37,10 +37,18 @@ namespace MeldeRia.Pruebas
         // El id de la última petición, para sus eventos.
         public int Ultima;
 
-        public object Pedir(string accion, object datos = null, int segundos = 60)
+        public object Pedir(string accion, object datos = null, int segundos = 60) { return Respuesta(Mandar(accion, datos), segundos); }
+
+        // Manda sin esperar; Respuesta espera la de ese id.
+        public int Mandar(string accion, object datos = null)
         {
             int id = Ultima = Interlocked.Increment(ref siguiente);
             entrada.Add(Json.Serialize(new Dictionary<string, object> { { "id", id }, { "accion", accion }, { "datos", datos ?? new Dictionary<string, object>() } }));
+            return id;
+        }
+
+        public object Respuesta(int id, int segundos = 60)
+        {
             return Esperar(m => Equals(m["id"], id) && !m.ContainsKey("evento"), segundos)["datos"];
         }
 
@@ -67,6 +75,13 @@ namespace MeldeRia.Pruebas
                 recibidos.RemoveAll(r.Contains);
                 return r;
             }
+        }
+
+        public static Dictionary<string, object> Datos(params object[] kv)
+        {
+            var d = new Dictionary<string, object>();
+            for (int i = 0; i + 1 < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
+            return d;
         }
 
         public static Dictionary<string, object> D(object o) { return (Dictionary<string, object>)o; }
@@ -113,6 +128,18 @@ namespace MeldeRia.Pruebas
         }
 
         public static void En(Action a) { control.Invoke(a); }
+        // Sin esperar: para lo que abre un diálogo modal.
+        public static void Despues(Action a) { control.BeginInvoke(a); }
+
+        // Contesta el diálogo (MessageBox) que esté abierto; devuelve su título.
+        public static string Contestar(DialogResult respuesta)
+        {
+            var f = Esperar(() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == "MessageBoxForm"));
+            if (f == null) return null;
+            return En(() => { string t = f.Text; Todos(f).OfType<Button>().First(b => b.Text == respuesta.ToString()).PerformClick(); return t; });
+        }
+
+        public static IEnumerable<Control> Todos(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Todos(x))); }
         public static T En<T>(Func<T> f) { return (T)control.Invoke(f); }
 
         // Espera, atendiendo la ventana, a que la condición dé algo.

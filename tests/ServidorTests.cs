@@ -18,13 +18,6 @@ namespace MeldeRia.Pruebas
         readonly Puente puente;
         public ServidorTests(Puente p) { puente = p; }
 
-        static Dictionary<string, object> Datos(params object[] kv)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i + 1 < kv.Length; i += 2) d[(string)kv[i]] = kv[i + 1];
-            return d;
-        }
-
         static void Borrar(string d) { if (Directory.Exists(d)) Directory.Delete(d, true); }
 
         static string Marca(string tipo, string id) { return Path.Combine(Sustituto.Ac, "content", tipo, id, ".melderia_version"); }
@@ -48,6 +41,8 @@ namespace MeldeRia.Pruebas
         public void ConElJuegoAbiertoSeInstalaAlCerrarlo()
         {
             Borrar(Path.Combine(Sustituto.Ac, "content", "cars", "melderia_gt86"));
+            // Sin race.ini no se sabe en qué servidor se juega: todo está en uso.
+            File.Delete(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Assetto Corsa", "cfg", "race.ini"));
             Controles.JuegoPrueba = () => true;
             try
             {

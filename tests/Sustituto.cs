@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -23,10 +24,14 @@ namespace MeldeRia.Pruebas
             {
                 if (proceso != null) return;
                 Copiar(Path.Combine(Raiz, "stubs", "servidor", "contenido"), Contenido);
+                foreach (var p in Process.GetProcessesByName("steam").Concat(Process.GetProcessesByName("acs"))) p.Kill();
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\Valve\Steam\ActiveProcess", false);
                 if (Directory.Exists(Steam)) Directory.Delete(Steam, true);
                 Directory.CreateDirectory(Path.Combine(Ac, "content", "cars", "ks_mazda_mx5_cup"));
                 Directory.CreateDirectory(Path.Combine(Ac, "content", "tracks"));
-                File.WriteAllText(Path.Combine(Ac, "acs.exe"), "");
+                // El juego y Steam de prueba: los sustitutos de stubs/juego y stubs/steam.
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sustitutos", "acs.exe"), Path.Combine(Ac, "acs.exe"));
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sustitutos", "steam.exe"), Path.Combine(Steam, "steam.exe"));
                 using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam")) k.SetValue("SteamPath", Steam);
                 string dll = Path.Combine(Raiz, "stubs", "servidor", "bin", "Debug", "net10.0", "Servidor.dll");
                 proceso = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --puerto 3128 --contenido \"" + Contenido + "\" --padre " + Process.GetCurrentProcess().Id) { UseShellExecute = false, RedirectStandardOutput = true });
@@ -35,6 +40,38 @@ namespace MeldeRia.Pruebas
                 proceso.BeginOutputReadLine();
                 if (!escucha.Wait(30000)) throw new Exception("el sustituto no arrancó (¿el puerto 3128 ocupado?)");
             }
+        }
+
+        // El pid de Steam con sesión que dice el registro (0: ninguno).
+        public static int PidSteam()
+        {
+            using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess"))
+                return k == null ? 0 : (int)k.GetValue("pid", 0);
+        }
+
+        public static bool Esperar(Func<bool> condicion, int segundos = 20)
+        {
+            for (DateTime fin = DateTime.Now.AddSeconds(segundos); DateTime.Now < fin; Thread.Sleep(100))
+                if (condicion()) return true;
+            return condicion();
+        }
+
+        public static void AbrirSteam()
+        {
+            if (PidSteam() == 0) Process.Start(new ProcessStartInfo(Path.Combine(Steam, "steam.exe")) { UseShellExecute = false });
+            if (!Esperar(() => PidSteam() != 0)) throw new TimeoutException("Steam de prueba sin sesión");
+        }
+
+        // Como el Steam de verdad: steam.exe -shutdown cierra el abierto.
+        public static void CerrarSteam()
+        {
+            Process.Start(new ProcessStartInfo(Path.Combine(Steam, "steam.exe"), "-shutdown") { UseShellExecute = false }).WaitForExit();
+            if (!Esperar(() => PidSteam() == 0 && Process.GetProcessesByName("steam").Length == 0)) throw new TimeoutException("Steam de prueba no se cierra");
+        }
+
+        public static void CerrarJuego()
+        {
+            foreach (var p in Process.GetProcessesByName("acs")) { p.Kill(); p.WaitForExit(); }
         }
 
         public static void Copiar(string origen, string destino)
