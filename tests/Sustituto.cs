@@ -17,6 +17,8 @@ namespace MeldeRia.Pruebas
         public static readonly string Steam = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "steam");
         public static readonly string Ac = Path.Combine(Steam, "steamapps", "common", "assettocorsa");
         static Process proceso;
+        // Cada línea del registro del sustituto ("GET host:puerto/ruta -> código"), al momento.
+        public static event Action<string> Pedido;
 
         public static void Iniciar()
         {
@@ -36,7 +38,15 @@ namespace MeldeRia.Pruebas
                 string dll = Path.Combine(Raiz, "stubs", "servidor", "bin", "Debug", "net10.0", "Servidor.dll");
                 proceso = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --puerto 3128 --contenido \"" + Contenido + "\" --padre " + Process.GetCurrentProcess().Id) { UseShellExecute = false, RedirectStandardOutput = true });
                 var escucha = new ManualResetEventSlim();
-                proceso.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.StartsWith("Sustituto escuchando")) escucha.Set(); };
+                proceso.OutputDataReceived += (s, e) =>
+                {
+                    if (e.Data == null) return;
+                    if (e.Data.StartsWith("Sustituto escuchando")) escucha.Set();
+                    // El certificado propio del sustituto, en el almacén de Mono de esta carpeta personal.
+                    if (e.Data.StartsWith("Certificado: "))
+                        Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user \"" + e.Data.Substring(13) + "\"") { UseShellExecute = false }).WaitForExit();
+                    Pedido?.Invoke(e.Data);
+                };
                 proceso.BeginOutputReadLine();
                 if (!escucha.Wait(30000)) throw new Exception("el sustituto no arrancó (¿el puerto 3128 ocupado?)");
             }

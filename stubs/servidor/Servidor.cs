@@ -56,6 +56,8 @@ namespace MeldeRia.Sustituto
         static readonly Dictionary<string, Func<Peticion, Respuesta>> hosts = new Dictionary<string, Func<Peticion, Respuesta>>(StringComparer.OrdinalIgnoreCase)
         {
             { "203.0.113.10", Club.Atender },
+            { "acstuff.club", Herramientas.Acstuff },
+            { "meta.fabricmc.net", Herramientas.Fabric },
         };
         static readonly string[] NOMBRES_TLS = { "cuenta-club.example", "acstuff.club", "meta.fabricmc.net", "cdn.cloudflare.steamstatic.com" };
 
@@ -178,7 +180,7 @@ namespace MeldeRia.Sustituto
 
         static void Escribir(Stream s, Respuesta r)
         {
-            var cab = new StringBuilder("HTTP/1.1 " + r.Codigo + " " + (r.Codigo < 300 ? "OK" : "Error") + "\r\n");
+            var cab = new StringBuilder("HTTP/1.1 " + r.Codigo + " " + (r.Codigo == 206 ? "Partial Content" : r.Codigo < 300 ? "OK" : "Error") + "\r\n");
             cab.Append("Content-Type: " + r.Tipo + "\r\nContent-Length: " + r.Cuerpo.Length + "\r\nConnection: close\r\n");
             foreach (var kv in r.Cabeceras) cab.Append(kv.Key + ": " + kv.Value + "\r\n");
             byte[] b = Encoding.UTF8.GetBytes(cab.Append("\r\n").ToString());
