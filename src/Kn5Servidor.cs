@@ -241,7 +241,7 @@ internal static class Kn5Servidor
                     // The whole set is rewritten on every grant, and a failed write is ignored, so
                     // that grant then lasts only until restart. A denial is kept only in memory,
                     // so the user is asked again after restart.
-                    if (si) { permitidos.Add(origen); try { File.WriteAllLines(ficheroPermisos, permitidos); } catch { } }
+                    if (si) { permitidos.Add(origen); try { Directory.CreateDirectory(Path.GetDirectoryName(ficheroPermisos)); File.WriteAllLines(ficheroPermisos, permitidos); } catch { } }
                     else denegados.Add(origen);
                 }
                 ok = si;

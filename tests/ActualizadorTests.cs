@@ -8,6 +8,7 @@ using Xunit;
 namespace MeldeRia.Pruebas
 {
     // La actualización del launcher, en una copia de su carpeta, como la hace el programa de verdad.
+    [Collection("puente")]
     public class ActualizadorTests
     {
         static string Linea(Process p, int id)

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace MeldeRia.Pruebas
 {
+    [Collection("puente")]
     public class ArranqueTests
     {
         static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MeldeRia.exe");
@@ -40,7 +41,7 @@ namespace MeldeRia.Pruebas
             var f = Abrir(out p);
             Assert.NotNull(p);
             Assert.True(Ui.En(() => p.Visible && !f.Visible));
-            Ui.En(p.Close);
+            Ui.Cerrar(p);
             Assert.True(Ui.En(() => f.IsDisposed));
         }
 
@@ -49,7 +50,8 @@ namespace MeldeRia.Pruebas
         {
             Principal p;
             var f = Abrir(out p);
-            Ui.En(() => { f.Bounds = new Rectangle(30, 20, 1000, 640); p.Close(); });
+            Ui.En(() => { f.Bounds = new Rectangle(30, 20, 1000, 640); f.Close(); });
+            Ui.Cerrar(p);
             Ui.En(() =>
             {
                 var g = new RushForm(false);

@@ -120,16 +120,35 @@ namespace MeldeRia.Pruebas
         {
             Control c = null;
             var listo = new ManualResetEventSlim();
-            var h = new Thread(() => { var x = new Control(); var _ = x.Handle; c = x; listo.Set(); Application.Run(); }) { IsBackground = true };
+            var h = new Thread(() =>
+            {
+                // Las ventanas sencillas ya cerradas siguen con sus relojes (en el programa, cerrarla es salir): lo
+                // que fallen ahí no debe abrir el diálogo de error de Windows Forms, que dejaría el hilo parado.
+                Application.ThreadException += (s, e) => { };
+                var x = new Control(); var _ = x.Handle; c = x; listo.Set(); Application.Run();
+            }) { IsBackground = true };
             h.SetApartmentState(ApartmentState.STA);
             h.Start();
             listo.Wait();
             return c;
         }
 
-        public static void En(Action a) { control.Invoke(a); }
+        public static void En(Action a) { En<object>(() => { a(); return null; }); }
         // Sin esperar: para lo que abre un diálogo modal.
         public static void Despues(Action a) { control.BeginInvoke(a); }
+
+        // Cierra una ventana sencilla y para sus relojes: en el programa, cerrarla es salir, y aquí
+        // seguirían vivos entre una prueba y otra.
+        public static void Cerrar(Form p)
+        {
+            if (p == null) return;
+            En(() =>
+            {
+                p.Close();
+                foreach (var f in p.GetType().GetFields(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Where(x => x.FieldType == typeof(System.Windows.Forms.Timer)))
+                    (f.GetValue(p) as System.Windows.Forms.Timer)?.Dispose();
+            });
+        }
 
         // Contesta el diálogo (MessageBox) que esté abierto; devuelve su título.
         public static string Contestar(DialogResult respuesta)
@@ -140,7 +159,13 @@ namespace MeldeRia.Pruebas
         }
 
         public static IEnumerable<Control> Todos(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Todos(x))); }
-        public static T En<T>(Func<T> f) { return (T)control.Invoke(f); }
+        // En el hilo de las ventanas, con un tope: una ventana que no contesta es un fallo, no una espera sin fin.
+        public static T En<T>(Func<T> f)
+        {
+            var r = control.BeginInvoke(f);
+            if (!r.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(120))) throw new TimeoutException("la ventana no contesta");
+            return (T)control.EndInvoke(r);
+        }
 
         // Espera, atendiendo la ventana, a que la condición dé algo.
         public static T Esperar<T>(Func<T> f, int segundos = 30) where T : class

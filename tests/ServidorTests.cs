@@ -97,8 +97,8 @@ namespace MeldeRia.Pruebas
             Assert.Equal(true, r["ok"]);
             Assert.Equal("paris", D(r["ruta"])["destino"]);
             Assert.Equal("Otra", D(((ArrayList)r["jugadores"])[0])["nombre"]);
-            for (int i = 0; i < 60 && !Equals(D(puente.Pedir("lon.estado"))["conectado"], true); i++) Thread.Sleep(500);
-            Assert.Equal("pruebas", D(D(puente.Pedir("lon.estado"))["servidor"])["sala"]);
+            // El hilo de fondo se reporta con la sala nueva y el servidor le contesta.
+            Assert.True(Sustituto.Esperar(() => { var e = D(puente.Pedir("lon.estado")); return Equals(e["conectado"], true) && Equals(D(e["servidor"])["sala"], "pruebas"); }, 30));
         }
 
         [Fact]

@@ -25,6 +25,9 @@ namespace MeldeRia.Pruebas
             lock (Contenido)
             {
                 if (proceso != null) return;
+                // Lo que dejó una pasada anterior (permisos, ajustes, cuenta) no cuenta en esta.
+                foreach (string d in new[] { Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".config", "MISANIA RUSH"), Util.Datos })
+                    if (Directory.Exists(d)) Directory.Delete(d, true);
                 Copiar(Path.Combine(Raiz, "stubs", "servidor", "contenido"), Contenido);
                 foreach (var p in Process.GetProcessesByName("steam").Concat(Process.GetProcessesByName("acs"))) p.Kill();
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Valve\Steam\ActiveProcess", false);
