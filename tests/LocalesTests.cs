@@ -23,9 +23,9 @@ namespace MeldeRia.Pruebas
         public LocalesTests(Puente p) { puente = p; }
 
         const string VIDEO = "[VIDEO]\nSHADOW_MAP_SIZE=4096\nFULLSCREEN=1\n[POST_PROCESS]\nENABLED=0\n";
-        const string CONTROLES = "[HEADER]\nINPUT_METHOD=WHEEL\n[CONTROLLERS]\nCON0=Logitech G29 Driving Force Racing Wheel USB\nPGUID0=C24F046D-0000-0000-0000-504944564944\n[STEER]\nJOY=0\nAXLE=0\n";
+        internal const string CONTROLES = "[HEADER]\nINPUT_METHOD=WHEEL\n[CONTROLLERS]\nCON0=Logitech G29 Driving Force Racing Wheel USB\nPGUID0=C24F046D-0000-0000-0000-504944564944\n[STEER]\nJOY=0\nAXLE=0\n";
 
-        static string Temporal()
+        internal static string Temporal()
         {
             string d = Path.Combine(Path.GetTempPath(), "melderia-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(d);
@@ -153,7 +153,7 @@ namespace MeldeRia.Pruebas
         }
     
         // Controles: cada prueba con su cfg y sus datos, sin volante (es un dispositivo: aquí no hay).
-        static string Controles_(out string datos)
+        internal static string Controles_(out string datos)
         {
             string cfg = Temporal();
             datos = Temporal();
@@ -163,7 +163,7 @@ namespace MeldeRia.Pruebas
             return cfg;
         }
 
-        static void SinControles() { Controles.CfgOverride = null; Controles.DatosOverride = null; Controles.DetectarPrueba = null; Controles.JuegoPrueba = null; }
+        internal static void SinControles() { Controles.CfgOverride = null; Controles.DatosOverride = null; Controles.DetectarPrueba = null; Controles.JuegoPrueba = null; }
 
         [Fact]
         public void ControlesLeerGuardarYPerfiles()

@@ -58,6 +58,7 @@ namespace MeldeRia.Sustituto
             { "203.0.113.10", Club.Atender },
             { "acstuff.club", Herramientas.Acstuff },
             { "meta.fabricmc.net", Herramientas.Fabric },
+            { "cuenta-club.example", Cuentas.Atender },
         };
         static readonly string[] NOMBRES_TLS = { "cuenta-club.example", "acstuff.club", "meta.fabricmc.net", "cdn.cloudflare.steamstatic.com" };
 
