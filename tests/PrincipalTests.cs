@@ -26,7 +26,7 @@ namespace MeldeRia.Pruebas
         static List<string[]> Filas(ListView l) { return Ui.En(() => l.Items.Cast<ListViewItem>().Select(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()).ToList()); }
         static void Pulsar(Principal p, string texto) { Ui.En(() => Todos(p).OfType<Button>().First(b => b.Text == texto).PerformClick()); }
 
-        [Fact(Skip = "Bajo Mono, a veces el hilo de las ventanas de la prueba queda parado tras otras ventanas; pasa sola: dotnet test --filter PrincipalTests")]
+        [Fact]
         public void EnseñaLosServidoresSusCochesYPoneLosExtras()
         {
             Sustituto.Iniciar();
@@ -58,7 +58,7 @@ namespace MeldeRia.Pruebas
             finally { Ui.Cerrar(p); }
         }
 
-        [Fact(Skip = "Bajo Mono, a veces el hilo de las ventanas de la prueba queda parado tras otras ventanas; pasa sola: dotnet test --filter PrincipalTests")]
+        [Fact]
         public void DescargarTodoComprueboCadaPaquete()
         {
             foreach (string d in new[] { "cars/melderia_gt86", "cars/melderia_r34", "tracks/melderia_montjuic" })
@@ -89,7 +89,7 @@ namespace MeldeRia.Pruebas
             finally { File.WriteAllText(carIni, antes); Ui.Cerrar(p); }
         }
     
-        [Fact(Skip = "Bajo Mono, a veces el hilo de las ventanas de la prueba queda parado tras otras ventanas; pasa sola: dotnet test --filter PrincipalTests")]
+        [Fact]
         public void JugarOfreceLoQueFaltaYEntraConSteamListo()
         {
             Sustituto.Iniciar();

@@ -47,6 +47,14 @@ namespace MeldeRia.Pruebas
             return id;
         }
 
+        // Un fetch de la página: la respuesta que le da la ventana (estado, motivo, cabeceras, cuerpo en base64).
+        public Dictionary<string, object> Traer(string url, string metodo = "GET", object cabeceras = null)
+        {
+            int id = Interlocked.Increment(ref siguiente);
+            entrada.Add(Json.Serialize(new Dictionary<string, object> { { "id", id }, { "fetch", url }, { "metodo", metodo }, { "cabeceras", cabeceras ?? new Dictionary<string, object>() } }));
+            return D(Respuesta(id));
+        }
+
         public object Respuesta(int id, int segundos = 60)
         {
             return Esperar(m => Equals(m["id"], id) && !m.ContainsKey("evento"), segundos)["datos"];
@@ -160,8 +168,10 @@ namespace MeldeRia.Pruebas
 
         public static IEnumerable<Control> Todos(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Todos(x))); }
         // En el hilo de las ventanas, con un tope: una ventana que no contesta es un fallo, no una espera sin fin.
+        // Desde ese mismo hilo, se hace ya (esperarse a sí mismo lo dejaría parado).
         public static T En<T>(Func<T> f)
         {
+            if (!control.InvokeRequired) return f();
             var r = control.BeginInvoke(f);
             if (!r.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(120))) throw new TimeoutException("la ventana no contesta");
             return (T)control.EndInvoke(r);
