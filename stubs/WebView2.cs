@@ -3,7 +3,9 @@
 // Without MISANIA_PUENTE=1 in the environment, CreateAsync fails as on a PC without the runtime,
 // and RushForm opens Principal. With it, the page is standard input/output: each line read is a
 // message from the page (WebMessageReceived, on the UI thread) and each PostWebMessageAsString
-// is written as one line.
+// is written as one line. A line {"id":N,"fetch":URL,"metodo":...,"cabeceras":{...}} is the page
+// fetching a URL: when a filter matches it raises WebResourceRequested and writes the response
+// as {"id":N,"datos":{"estado","motivo","cabeceras","cuerpo" (base64)}}.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -11,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 
@@ -50,7 +53,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2HttpRequestHeaders
     {
-        readonly Dictionary<string, string> valores = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        internal readonly Dictionary<string, string> valores = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public string GetHeader(string name) { return valores[name]; }
     }
 
@@ -63,14 +66,17 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Deferral
     {
-        public void Complete() { }
+        internal Action Completar;
+        public void Complete() { Completar(); }
     }
 
     public class CoreWebView2WebResourceRequestedEventArgs : EventArgs
     {
+        internal Action Completar;
+        internal bool Diferido;
         public CoreWebView2WebResourceRequest Request { get; set; }
         public CoreWebView2WebResourceResponse Response { get; set; }
-        public CoreWebView2Deferral GetDeferral() { return new CoreWebView2Deferral(); }
+        public CoreWebView2Deferral GetDeferral() { Diferido = true; return new CoreWebView2Deferral { Completar = Completar }; }
     }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
@@ -108,7 +114,26 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
 
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) { }
-        public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext context) { }
+        public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext context) { filtros.Add(uri.TrimEnd('*')); }
+        readonly List<string> filtros = new List<string>();
+
+        // Un fetch de la página: lo que no pasa por un filtro no llega a nada (estado 0).
+        void Traer(Dictionary<string, object> d)
+        {
+            var req = new CoreWebView2WebResourceRequest { Uri = (string)d["fetch"], Method = d.ContainsKey("metodo") ? (string)d["metodo"] : "GET" };
+            if (d.ContainsKey("cabeceras")) foreach (var kv in (Dictionary<string, object>)d["cabeceras"]) req.Headers.valores[kv.Key] = (string)kv.Value;
+            var e = new CoreWebView2WebResourceRequestedEventArgs { Request = req };
+            e.Completar = () =>
+            {
+                var r = e.Response;
+                var cuerpo = new MemoryStream();
+                if (r != null && r.Content != null) r.Content.CopyTo(cuerpo);
+                PostWebMessageAsString(new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "id", d["id"] }, { "datos", new Dictionary<string, object> {
+                    { "estado", r == null ? 0 : r.StatusCode }, { "motivo", r == null ? "" : r.ReasonPhrase }, { "cabeceras", r == null ? "" : r.Headers }, { "cuerpo", Convert.ToBase64String(cuerpo.ToArray()) } } } }));
+            };
+            if (filtros.Any(f => req.Uri.StartsWith(f))) WebResourceRequested?.Invoke(this, e);
+            if (!e.Diferido) e.Completar();
+        }
 
         public void PostWebMessageAsString(string webMessageAsString)
         {
@@ -133,7 +158,10 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     string m = linea;
                     var p = vistas.LastOrDefault(v => !v.control.IsDisposed);
-                    if (p != null && m.Trim().Length > 0) p.control.BeginInvoke((Action)(() => p.WebMessageReceived?.Invoke(p, new CoreWebView2WebMessageReceivedEventArgs(m))));
+                    Dictionary<string, object> d = null;
+                    try { d = new JavaScriptSerializer().DeserializeObject(m) as Dictionary<string, object>; } catch { }
+                    if (p != null && d != null && d.ContainsKey("fetch")) p.control.BeginInvoke((Action)(() => p.Traer(d)));
+                    else if (p != null && m.Trim().Length > 0) p.control.BeginInvoke((Action)(() => p.WebMessageReceived?.Invoke(p, new CoreWebView2WebMessageReceivedEventArgs(m))));
                 }
             }) { IsBackground = true };
             lector.Start();

@@ -342,6 +342,13 @@ namespace MeldeRia.Pruebas
             r = pedir(HttpMethod.Get, "/f/melderia_gt86/coche.kn5", "http://rush.local", "bytes=2-5");
             Assert.Equal(206, (int)r.StatusCode);
             Assert.Equal("2345", r.Content.ReadAsStringAsync().Result);
+            // Y como lo pide la página: por kn5.local, a través de la ventana.
+            var k = puente.Traer("http://kn5.local/f/melderia_gt86/coche.kn5", "GET", Datos("Range", "bytes=2-5"));
+            Assert.Equal(206, k["estado"]);
+            Assert.Equal("2345", System.Text.Encoding.ASCII.GetString(Convert.FromBase64String((string)k["cuerpo"])));
+            Assert.Contains("Access-Control-Allow-Origin: http://rush.local", (string)k["cabeceras"]);
+            Assert.Equal(204, puente.Traer("http://kn5.local/coches", "OPTIONS")["estado"]);
+            Assert.Equal(405, puente.Traer("http://kn5.local/coches", "PUT")["estado"]);
             Assert.Equal(204, (int)pedir(HttpMethod.Options, "/coches", "http://rush.local", null).StatusCode);
             Assert.Equal(405, (int)pedir(HttpMethod.Post, "/coches", "http://rush.local", null).StatusCode);
             Assert.Equal(403, (int)pedir(HttpMethod.Get, "/coches", "http://otra.example", null).StatusCode);
