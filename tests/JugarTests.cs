@@ -212,5 +212,49 @@ namespace MeldeRia.Pruebas
             Thread.Sleep(4500);
             Assert.Equal(0, Sustituto.PidSteam());
         }
+
+        // La ventana sencilla vigila lo mismo por su cuenta: el launcher de verdad, sin WebView2, con
+        // su propia carpeta personal (su race.ini, su Steam).
+        [Fact]
+        public void LaVentanaSencillaTambienVuelveAEntrar()
+        {
+            Sustituto.Iniciar();
+            Sustituto.CerrarJuego();
+            Sustituto.CerrarSteam();
+            string home = LocalesTests.Temporal(), steam = Path.Combine(home, "steam", "steam.exe");
+            string race = Path.Combine(home, "Assetto Corsa", "cfg", "race.ini");
+            string sesion = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "valve", "steam", "activeprocess", "values.xml");
+            Func<string, string, Process> lanzar = (exe, args) =>
+            {
+                var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true };
+                psi.EnvironmentVariables["HOME"] = home;
+                psi.EnvironmentVariables["MISANIA_PUENTE"] = "0";
+                return Process.Start(psi);
+            };
+            Func<bool> conSesion = () => File.Exists(sesion) && !File.ReadAllText(sesion).Contains("type=\"int\">0<");
+            Directory.CreateDirectory(Path.GetDirectoryName(steam));
+            Directory.CreateDirectory(Path.GetDirectoryName(race));
+            File.Copy(Path.Combine(Sustituto.Steam, "steam.exe"), steam);
+            // Steam se abre una vez para que quede en el registro de esa carpeta.
+            lanzar(steam, "");
+            Assert.True(Sustituto.Esperar(conSesion));
+            lanzar(steam, "-shutdown").WaitForExit();
+            Assert.True(Sustituto.Esperar(() => !conSesion()));
+            var p = lanzar("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MeldeRia.exe") + "\"");
+            try
+            {
+                Thread.Sleep(8000);
+                File.WriteAllText(race, "[RESTART]\nACTIVE=1\n[REMOTE]\nACTIVE=1\nSERVER_IP=192.0.2.7\nSERVER_HTTP_PORT=8082\n");
+                Thread.Sleep(4500);
+                Assert.False(conSesion());
+                File.WriteAllText(race, "[RESTART]\nACTIVE=1\n[REMOTE]\nACTIVE=1\nSERVER_IP=203.0.113.10\nSERVER_HTTP_PORT=8082\n");
+                Assert.True(Sustituto.Esperar(conSesion, 15));
+                Thread.Sleep(6000);
+                lanzar(steam, "-shutdown").WaitForExit();
+                Thread.Sleep(4500);
+                Assert.False(conSesion());
+            }
+            finally { p.Kill(); lanzar(steam, "-shutdown").WaitForExit(); }
+        }
     }
 }
