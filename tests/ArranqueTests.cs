@@ -17,11 +17,27 @@ namespace MeldeRia.Pruebas
         static readonly string Log = Path.Combine(Util.Datos, "launcher.log");
 
         // El programa de verdad, como lo arranca una persona (mono MeldeRia.exe ...).
-        static Process Lanzar(string args, bool puente)
+        internal static Process Lanzar(string args, bool puente)
         {
             var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             psi.EnvironmentVariables["MISANIA_PUENTE"] = puente ? "1" : "0";
             return Process.Start(psi);
+        }
+
+        // Manda una acción a un launcher arrancado con el puente y espera su respuesta.
+        internal static object Preguntar(Process p, int id, string accion)
+        {
+            p.StandardInput.WriteLine("{\"id\":" + id + ",\"accion\":\"" + accion + "\",\"datos\":{}}");
+            p.StandardInput.Flush();
+            var leer = Task.Run(() =>
+            {
+                string l;
+                while ((l = p.StandardOutput.ReadLine()) != null)
+                    if (l.StartsWith("{\"id\":" + id + ",\"datos\"")) return l;
+                return null;
+            });
+            Assert.True(leer.Wait(90000), "sin respuesta");
+            return Puente.D(Puente.Json.DeserializeObject(leer.Result))["datos"];
         }
 
         // Abre la ventana como el programa y espera a la sencilla (Principal), que sale sin WebView2.
@@ -73,17 +89,7 @@ namespace MeldeRia.Pruebas
             var p = Lanzar("--comprobar", true);
             try
             {
-                p.StandardInput.WriteLine("{\"id\":7,\"accion\":\"jugar\",\"datos\":{}}");
-                p.StandardInput.Flush();
-                var leer = Task.Run(() =>
-                {
-                    string l;
-                    while ((l = p.StandardOutput.ReadLine()) != null)
-                        if (l.StartsWith("{\"id\":7,\"datos\"")) return l;
-                    return null;
-                });
-                Assert.True(leer.Wait(90000), "sin respuesta");
-                var r = Puente.D(Puente.D(Puente.Json.DeserializeObject(leer.Result))["datos"]);
+                var r = Puente.D(Preguntar(p, 7, "jugar"));
                 Assert.Equal(false, r["ok"]);
                 Assert.Equal("modo comprobación", r["error"]);
             }

@@ -62,22 +62,10 @@ namespace MeldeRia.Pruebas
             Assert.Equal("76561198000000002", v["steamid"]);
             Assert.DoesNotContain("Ana", File.ReadAllText(Fichero));
             // El siguiente arranque (el programa de verdad) lo lee de cuenta.dat.
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MeldeRia.exe") + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["MISANIA_PUENTE"] = "1";
-            var p = Process.Start(psi);
+            var p = ArranqueTests.Lanzar("", true);
             try
             {
-                p.StandardInput.WriteLine("{\"id\":5,\"accion\":\"cta.estado\",\"datos\":{}}");
-                p.StandardInput.Flush();
-                var leer = Task.Run(() =>
-                {
-                    string l;
-                    while ((l = p.StandardOutput.ReadLine()) != null)
-                        if (l.StartsWith("{\"id\":5,\"datos\"")) return l;
-                    return null;
-                });
-                Assert.True(leer.Wait(90000), "sin respuesta");
-                var r = D(D(Json.DeserializeObject(leer.Result))["datos"]);
+                var r = D(ArranqueTests.Preguntar(p, 5, "cta.estado"));
                 Assert.Equal(true, r["vinculado"]);
                 Assert.Equal("Ana", r["nombre"]);
             }
@@ -262,11 +250,14 @@ namespace MeldeRia.Pruebas
                 Assert.True(File.Exists(fichero));
                 Assert.StartsWith("no encuentro el lanzador", (string)D(puente.Pedir("jue.lanzar", Datos("id", "tc2")))["error"]);
                 Assert.Equal("ese juego no está en tu lista", D(puente.Pedir("jue.lanzar", Datos("id", "gta")))["error"]);
-                // Un juego añadido a mano en juegos.json: el de prueba.
-                File.WriteAllText(fichero, File.ReadAllText(fichero).Replace("\r\n]", ",\r\n  " + Json.Serialize(Datos("id", "ac", "ruta", Path.Combine(Sustituto.Ac, "acs.exe"), "proceso", "acs")) + "\r\n]"));
-                Assert.Equal(true, D(puente.Pedir("jue.lanzar", Datos("id", "ac")))["ok"]);
+                // Añadir el juego de prueba eligiéndolo en su diálogo.
+                puente.Mandar("jue.anadir");
+                Ui.Elegir(Path.Combine(Sustituto.Ac, "acs.exe"));
+                Assert.Equal("acs", D(puente.Respuesta(puente.Ultima))["nombre"]);
+                string ac = (string)D(((ArrayList)D(puente.Pedir("jue.estado", Datos("caratulas", false)))["juegos"])[3])["id"];
+                Assert.Equal(true, D(puente.Pedir("jue.lanzar", Datos("id", ac)))["ok"]);
                 Assert.True(Sustituto.Esperar(() => Process.GetProcessesByName("acs").Length > 0));
-                Assert.Equal("ya está abierto", D(puente.Pedir("jue.lanzar", Datos("id", "ac")))["error"]);
+                Assert.Equal("ya está abierto", D(puente.Pedir("jue.lanzar", Datos("id", ac)))["error"]);
                 Assert.Equal(true, D(((ArrayList)D(puente.Pedir("jue.estado", Datos("caratulas", false)))["juegos"])[3])["abierto"]);
                 Assert.Equal(true, D(puente.Pedir("jue.quitar", Datos("id", "ats")))["ok"]);
                 Assert.Equal(false, D(puente.Pedir("jue.quitar", Datos("id", "ats")))["ok"]);

@@ -205,6 +205,61 @@ namespace MeldeRia.Pruebas
         }
 
         [Fact]
+        public void ControlesSeExportanEImportanPorSusDialogos()
+        {
+            string cfg = Controles_(out string datos);
+            string fuera = Path.Combine(Temporal(), "Mis controles.ini");
+            try
+            {
+                puente.Mandar("ctl.exportar");
+                Ui.Elegir(fuera);
+                Assert.Equal(true, D(puente.Respuesta(puente.Ultima))["ok"]);
+                Assert.Equal(CONTROLES, File.ReadAllText(fuera));
+                puente.Mandar("ctl.importar");
+                Ui.Elegir(fuera);
+                var r = D(puente.Respuesta(puente.Ultima));
+                Assert.Equal("Mis controles", r["importado"]);
+                Assert.Equal(CONTROLES, File.ReadAllText(Path.Combine(cfg, "controllers", "savedsetups", "Mis controles.ini")));
+                File.WriteAllText(fuera, "[VIDEO]\nFULLSCREEN=1\n");
+                puente.Mandar("ctl.importar");
+                Ui.Elegir(fuera);
+                Assert.Equal("Ese fichero no parece un controls.ini", D(puente.Respuesta(puente.Ultima))["error"]);
+                puente.Mandar("ctl.exportar");
+                Ui.Elegir(null);
+                Assert.Equal(false, D(puente.Respuesta(puente.Ultima))["ok"]);
+                Assert.Equal(true, puente.Pedir("ctl.carpeta"));
+            }
+            finally { SinControles(); }
+        }
+
+        [Fact]
+        public void ElegirLaCarpetaDelJuego()
+        {
+            Sustituto.Iniciar();
+            // En la carpeta personal: el árbol de carpetas de Mono se queda parado al buscar una fuera de ella.
+            string otra = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "otro-ac-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(otra);
+            try
+            {
+                // Una carpeta sin acs.exe no cambia nada.
+                puente.Mandar("elegirAC");
+                Ui.Elegir(otra);
+                Assert.Equal(Sustituto.Ac, Path.GetFullPath((string)D(puente.Respuesta(puente.Ultima))["ac"]));
+                File.Copy(Path.Combine(Sustituto.Ac, "acs.exe"), Path.Combine(otra, "acs.exe"));
+                puente.Mandar("elegirAC");
+                Ui.Elegir(otra);
+                Assert.Equal(otra, D(puente.Respuesta(puente.Ultima))["ac"]);
+                Assert.Equal(otra, new Motor().Config["ac"]);
+            }
+            finally
+            {
+                puente.Mandar("elegirAC");
+                Ui.Elegir(Sustituto.Ac);
+                puente.Respuesta(puente.Ultima);
+            }
+        }
+
+        [Fact]
         public void ControlesRestaurarVaHaciaAtrasYGuardaQuinceCopias()
         {
             string cfg = Controles_(out string datos);

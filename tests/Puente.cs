@@ -166,6 +166,23 @@ namespace MeldeRia.Pruebas
             return En(() => { string t = f.Text; Todos(f).OfType<Button>().First(b => b.Text == respuesta.ToString()).PerformClick(); return t; });
         }
 
+        // Contesta el diálogo de ficheros o de carpetas que esté abierto como una persona: escribe la ruta
+        // del fichero (o elige la carpeta en su árbol) y acepta; con null, cancela.
+        public static void Elegir(string ruta)
+        {
+            var f = Esperar(() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.GetType().Name == "DialogForm" && x.Visible));
+            En(() =>
+            {
+                var arbol = Todos(f).FirstOrDefault(c => c.GetType().Name == "FolderBrowserTreeView");
+                if (ruta != null && arbol != null) arbol.GetType().GetMethod("SetSelectedPath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(arbol, new object[] { ruta });
+                else if (ruta != null) Todos(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = ruta;
+            });
+            // Mientras se muestra o llena su árbol no atiende los botones: se pulsa hasta que se cierra.
+            string[] aceptar = ruta == null ? new[] { "Cancel" } : new[] { "OK", "Open", "Save" };
+            for (DateTime fin = DateTime.Now.AddSeconds(30); En(() => f.Visible) && DateTime.Now < fin; Thread.Sleep(200))
+                En(() => Todos(f).OfType<Button>().First(x => aceptar.Contains(x.Text.Replace("&", ""))).PerformClick());
+        }
+
         public static IEnumerable<Control> Todos(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Todos(x))); }
         // En el hilo de las ventanas, con un tope: una ventana que no contesta es un fallo, no una espera sin fin.
         // Desde ese mismo hilo, se hace ya (esperarse a sí mismo lo dejaría parado).
