@@ -92,7 +92,10 @@ namespace MeldeRia.Pruebas
         public void LaCuentaEnlazadaSincronizaPerfilTvYConsola()
         {
             Enlazar("Bea");
-            // Los favoritos van con el inventario y vuelven como ajustes de la cuenta.
+            // Los favoritos van con el inventario (los paquetes instalados) y vuelven como ajustes de la cuenta.
+            string version = Path.Combine(Sustituto.Ac, "content", "cars", "melderia_gt86", ".melderia_version");
+            Directory.CreateDirectory(Path.GetDirectoryName(version));
+            if (!File.Exists(version)) File.WriteAllText(version, "prueba");
             Vaciar("cta.sincronizado");
             var e = D(puente.Pedir("cta.ajustes", Datos("servidor_fav", "barcelona", "coche_fav", "melderia_gt86")));
             Assert.Null(e["error"]);
@@ -102,7 +105,7 @@ namespace MeldeRia.Pruebas
             var perfil = D(puente.Pedir("cta.perfil"));
             Assert.Equal("Bea", perfil["nombre"]);
             Assert.Equal("melderia_gt86", D(perfil["ajustes"])["coche_fav"]);
-            Assert.NotNull(perfil["inventario"]);
+            Assert.Equal(File.ReadAllText(version).Trim(), D(perfil["inventario"])["melderia_gt86"]);
             // Vista TV.
             Assert.Equal(true, D(puente.Pedir("cta.tv", Datos("accion", "pedir", "cam", "3", "piloto", "Bea", "larga", true)))["ok"]);
             var tv = (ArrayList)D(puente.Pedir("cta.tv", Datos("accion", "yo")))["peticiones"];
