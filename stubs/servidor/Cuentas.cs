@@ -44,14 +44,14 @@ namespace MeldeRia.Sustituto
                 Piloto yo = null;
                 if (p.Cabeceras.TryGetValue("Authorization", out string aut))
                 {
-                    if (!aut.StartsWith("Bearer ") || !tokens.TryGetValue(aut.Substring(7), out string sid)) return Error("token no válido", 401);
+                    if (!aut.StartsWith("Bearer ") || !tokens.TryGetValue(aut.Substring(7), out string sid)) return Respuesta.Error("token no válido", 401);
                     yo = pilotos[sid];
                 }
-                if (c.StartsWith("/api/admin/")) return yo == null ? Error("falta el token", 401) : Admin(p, c.Substring(11), yo);
+                if (c.StartsWith("/api/admin/")) return yo == null ? Respuesta.Error("falta el token", 401) : Admin(p, c.Substring(11), yo);
                 if (!c.StartsWith("/cuenta-api/")) return Respuesta.NoHay();
                 string ruta = c.Substring(12);
                 var d = p.Json();
-                string id = Consulta(p, "id");
+                string id = p.Consulta("id");
                 switch (ruta)
                 {
                     case "disp/codigo": return NuevoCodigo(Texto(d, "steamid_propuesto"));
@@ -59,14 +59,14 @@ namespace MeldeRia.Sustituto
                     case "presets/lista": return Respuesta.De(new Dictionary<string, object> { { "presets", presets.Select(x => Ficha(x, yo)).ToList() } });
                     case "presets/ver":
                         var v = presets.FirstOrDefault(x => x.Id.ToString() == id);
-                        return v == null ? Error("ese preset no existe", 404) : Respuesta.De(new Dictionary<string, object> { { "id", v.Id }, { "nombre", v.Nombre }, { "ini", v.Ini } });
+                        return v == null ? Respuesta.Error("ese preset no existe", 404) : Respuesta.De(new Dictionary<string, object> { { "id", v.Id }, { "nombre", v.Nombre }, { "ini", v.Ini } });
                     case "presets/uso":
                         var u = Buscar(d);
-                        if (u == null) return Error("ese preset no existe", 404);
+                        if (u == null) return Respuesta.Error("ese preset no existe", 404);
                         u.Usos++;
                         return Ok();
                 }
-                if (yo == null) return Error("falta el token", 401);
+                if (yo == null) return Respuesta.Error("falta el token", 401);
                 switch (ruta)
                 {
                     case "disp/desvincular":
@@ -84,27 +84,27 @@ namespace MeldeRia.Sustituto
                         return Respuesta.De(new Dictionary<string, object> { { "ok", true }, { "ajustes", yo.Ajustes } });
                     case "disp/controles":
                         if (p.Metodo == "GET")
-                            return yo.Controles == null ? Error("no tienes controles en la nube", 404) : Respuesta.De(new Dictionary<string, object> { { "ini", yo.Controles } });
+                            return yo.Controles == null ? Respuesta.Error("no tienes controles en la nube", 404) : Respuesta.De(new Dictionary<string, object> { { "ini", yo.Controles } });
                         string ini = Texto(d, "ini");
-                        if (string.IsNullOrEmpty(ini) || Encoding.UTF8.GetByteCount(ini) > 65536) return Error("controls.ini vacío o de más de 64 KB", 400);
+                        if (!IniValido(ini)) return Respuesta.Error("controls.ini vacío o de más de 64 KB", 400);
                         yo.Controles = ini;
                         return Ok();
                     case "presets/publicar": return Publicar(d, yo);
                     case "presets/votar":
                         var pv = Buscar(d);
-                        if (pv == null) return Error("ese preset no existe", 404);
+                        if (pv == null) return Respuesta.Error("ese preset no existe", 404);
                         if (Texto(d, "voto") == "1") pv.Votos.Add(yo.SteamId); else pv.Votos.Remove(yo.SteamId);
                         return Respuesta.De(new Dictionary<string, object> { { "votos", pv.Votos.Count }, { "votado", pv.Votos.Contains(yo.SteamId) } });
                     case "presets/borrar":
                         var pb = Buscar(d);
-                        if (pb == null) return Error("ese preset no existe", 404);
-                        if (pb.Autor != yo.SteamId) return Error("ese preset no es tuyo", 403);
+                        if (pb == null) return Respuesta.Error("ese preset no existe", 404);
+                        if (pb.Autor != yo.SteamId) return Respuesta.Error("ese preset no es tuyo", 403);
                         presets.Remove(pb);
                         return Ok();
                     case "tv/yo": return Respuesta.De(new Dictionary<string, object> { { "steamid", yo.SteamId }, { "nombre", yo.Nombre }, { "peticiones", yo.Tv } });
                     case "tv/pedir":
                     case "tv/enviar":
-                        if (string.IsNullOrEmpty(Texto(d, "cam"))) return Error("falta la cámara", 400);
+                        if (string.IsNullOrEmpty(Texto(d, "cam"))) return Respuesta.Error("falta la cámara", 400);
                         yo.Tv.Add(new Dictionary<string, object> { { "tipo", ruta.Substring(3) }, { "cam", Texto(d, "cam") }, { "piloto", Texto(d, "piloto") },
                             { "larga", d.ContainsKey("larga") && d["larga"].ValueKind == JsonValueKind.True } });
                         return Ok();
@@ -165,7 +165,7 @@ namespace MeldeRia.Sustituto
         static Respuesta Publicar(Dictionary<string, JsonElement> d, Piloto yo)
         {
             string ini = Texto(d, "ini");
-            if (string.IsNullOrEmpty(ini) || Encoding.UTF8.GetByteCount(ini) > 65536) return Error("controls.ini vacío o de más de 64 KB", 400);
+            if (!IniValido(ini)) return Respuesta.Error("controls.ini vacío o de más de 64 KB", 400);
             // Uno por piloto: publicar otra vez lo actualiza.
             var x = presets.FirstOrDefault(y => y.Autor == yo.SteamId);
             bool actualizado = x != null;
@@ -190,14 +190,14 @@ namespace MeldeRia.Sustituto
         // La consola de servidores: solo mira el token y la ruta; no manda en ninguna máquina.
         static Respuesta Admin(Peticion p, string ruta, Piloto yo)
         {
-            if (!ADMIN.Contains(ruta)) return Error("ruta desconocida", 404);
-            var r = new Dictionary<string, object> { { "ok", true }, { "ruta", ruta }, { "servidor", Consulta(p, "servidor") } };
+            if (!ADMIN.Contains(ruta)) return Respuesta.Error("ruta desconocida", 404);
+            var r = new Dictionary<string, object> { { "ok", true }, { "ruta", ruta }, { "servidor", p.Consulta("servidor") } };
             if (ruta == "usuarios") r["usuarios"] = pilotos.Values.Select(x => new Dictionary<string, object> { { "steamid", x.SteamId }, { "nombre", x.Nombre } }).ToList();
             if (p.Metodo == "POST") r["recibido"] = p.Json();
             return Respuesta.De(r);
         }
 
-        static string Consulta(Peticion p, string k) { return HttpUtility.ParseQueryString(new Uri("http://x" + p.Ruta).Query)[k]; }
+        static bool IniValido(string ini) { return !string.IsNullOrEmpty(ini) && Encoding.UTF8.GetByteCount(ini) <= 65536; }
         static Preset Buscar(Dictionary<string, JsonElement> d) { return presets.FirstOrDefault(x => x.Id.ToString() == Texto(d, "id")); }
         static string Texto(Dictionary<string, JsonElement> d, string k)
         {
@@ -205,6 +205,5 @@ namespace MeldeRia.Sustituto
         }
         static string Aleatorio(string letras, int n) { return new string(Enumerable.Range(0, n).Select(_ => letras[RandomNumberGenerator.GetInt32(letras.Length)]).ToArray()); }
         static Respuesta Ok() { return Respuesta.De(new Dictionary<string, object> { { "ok", true } }); }
-        static Respuesta Error(string t, int codigo) { return Respuesta.De(new Dictionary<string, object> { { "error", t } }, codigo); }
     }
 }

@@ -22,7 +22,7 @@ namespace MeldeRia.Sustituto
                 return Rango(p, ZipDe(new Dictionary<string, string> { { "Content Manager.exe", "Content Manager (relleno del sustituto)" } }));
             if (p.Camino != "/patch/") return Respuesta.NoHay();
             var versiones = Servidor.LeerJson("csp", "versiones.json")["versiones"].Deserialize<List<Dictionary<string, JsonElement>>>();
-            string pedida = p.Ruta.Contains("?get=") ? Uri.UnescapeDataString(p.Ruta.Substring(p.Ruta.IndexOf("?get=") + 5)) : null;
+            string pedida = p.Consulta("get");
             if (pedida == null)
             {
                 // La página: un enlace por versión, la recomendada marcada.

@@ -29,6 +29,8 @@ namespace MeldeRia.Sustituto
         public Dictionary<string, string> Cabeceras = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public byte[] Cuerpo = new byte[0];
         public string Camino { get { int q = Ruta.IndexOf('?'); return q < 0 ? Ruta : Ruta.Substring(0, q); } }
+        // Un valor de la consulta (?k=...), ya descodificado; null si no está.
+        public string Consulta(string k) { return System.Web.HttpUtility.ParseQueryString(new Uri("http://x" + Ruta).Query)[k]; }
         public Dictionary<string, JsonElement> Json()
         {
             try { return JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(Cuerpo); }
@@ -45,7 +47,8 @@ namespace MeldeRia.Sustituto
 
         public static Respuesta De(object o, int codigo = 200) { return new Respuesta { Codigo = codigo, Cuerpo = JsonSerializer.SerializeToUtf8Bytes(o) }; }
         public static Respuesta Bytes(byte[] b, string tipo = "application/octet-stream") { return new Respuesta { Tipo = tipo, Cuerpo = b }; }
-        public static Respuesta NoHay() { return De(new Dictionary<string, object> { { "error", "no existe" } }, 404); }
+        public static Respuesta Error(string texto, int codigo) { return De(new Dictionary<string, object> { { "error", texto } }, codigo); }
+        public static Respuesta NoHay() { return Error("no existe", 404); }
     }
 
     static class Servidor
@@ -137,9 +140,9 @@ namespace MeldeRia.Sustituto
                     }
                     Respuesta r;
                     try { r = hosts.TryGetValue(p.Host, out var ruta) ? ruta(p) : null; }
-                    catch (Exception ex) { r = Respuesta.De(new Dictionary<string, object> { { "error", ex.Message } }, 500); }
+                    catch (Exception ex) { r = Respuesta.Error(ex.Message, 500); }
                     // Un host o puerto sin nadie detrás: como una conexión que no llega.
-                    r ??= Respuesta.De(new Dictionary<string, object> { { "error", "nadie escucha en " + p.Host + ":" + p.Puerto } }, 502);
+                    r ??= Respuesta.Error("nadie escucha en " + p.Host + ":" + p.Puerto, 502);
                     Console.WriteLine(p.Metodo + " " + p.Host + ":" + p.Puerto + p.Ruta + " -> " + r.Codigo);
                     Escribir(flujo, r);
                 }
