@@ -16,7 +16,7 @@ namespace MeldeRia.Pruebas
         readonly Puente puente;
         public AsistenteTests(Puente p) { puente = p; }
 
-        static string Datos() { string d = Path.Combine(Path.GetTempPath(), "melderia-asi-" + Guid.NewGuid().ToString("N"), "datos"); Directory.CreateDirectory(d); return d; }
+        static string Datos() { string d = Path.Combine(Sustituto.Temporal(), "datos"); Directory.CreateDirectory(d); return d; }
         static string Manifiesto { get { return Path.Combine(Sustituto.Ac, "extension", "config", "data_manifest.ini"); } }
 
         [Fact]
@@ -102,7 +102,7 @@ namespace MeldeRia.Pruebas
         [Fact]
         public void ElRechazoDelServidorSeLeeDelLogDelJuego()
         {
-            string docs = Path.Combine(Path.GetTempPath(), "melderia-docs-" + Guid.NewGuid().ToString("N"));
+            string docs = Sustituto.Temporal();
             string log = Path.Combine(docs, "Assetto Corsa", "logs", "log.txt");
             Directory.CreateDirectory(Path.GetDirectoryName(log));
             Asistente.DocsOverride = docs;

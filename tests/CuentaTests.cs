@@ -241,7 +241,7 @@ namespace MeldeRia.Pruebas
         [Fact]
         public void ElDuenoVeLanzaYQuitaSusJuegos()
         {
-            string dir = LocalesTests.Temporal();
+            string dir = Sustituto.Temporal();
             Juegos.DirOverride = dir; Juegos.VinculadoOverride = () => DUENO; Juegos.SteamLocalOverride = () => DUENO;
             try
             {

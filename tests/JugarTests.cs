@@ -221,7 +221,7 @@ namespace MeldeRia.Pruebas
             Sustituto.Iniciar();
             Sustituto.CerrarJuego();
             Sustituto.CerrarSteam();
-            string home = LocalesTests.Temporal(), steam = Path.Combine(home, "steam", "steam.exe");
+            string home = Sustituto.Temporal(), steam = Path.Combine(home, "steam", "steam.exe");
             string race = Path.Combine(home, "Assetto Corsa", "cfg", "race.ini");
             string sesion = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "valve", "steam", "activeprocess", "values.xml");
             Func<string, string, Process> lanzar = (exe, args) =>

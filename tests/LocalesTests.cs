@@ -25,19 +25,12 @@ namespace MeldeRia.Pruebas
         const string VIDEO = "[VIDEO]\nSHADOW_MAP_SIZE=4096\nFULLSCREEN=1\n[POST_PROCESS]\nENABLED=0\n";
         internal const string CONTROLES = "[HEADER]\nINPUT_METHOD=WHEEL\n[CONTROLLERS]\nCON0=Logitech G29 Driving Force Racing Wheel USB\nPGUID0=C24F046D-0000-0000-0000-504944564944\n[STEER]\nJOY=0\nAXLE=0\n";
 
-        internal static string Temporal()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "melderia-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
         static string Ini(string f, string sec, string clave) { return Util.LeerIni(f, sec, clave); }
 
         [Fact]
         public void PerfilesGraficosRestaurarYFsr()
         {
-            string cfg = Temporal();
+            string cfg = Sustituto.Temporal();
             File.WriteAllText(Path.Combine(cfg, "video.ini"), VIDEO);
             Directory.CreateDirectory(Path.Combine(cfg, "extension"));
             File.WriteAllText(Path.Combine(cfg, "extension", "lighting_fx.ini"), "[PERFORMANCE]\nCARS_WITH_LIGHTS=20\n");
@@ -77,7 +70,7 @@ namespace MeldeRia.Pruebas
         [Fact]
         public void LaPaginaDeRendimientoDeLaVentanaSencilla()
         {
-            string cfg = Temporal();
+            string cfg = Sustituto.Temporal();
             string video = Path.Combine(cfg, "video.ini");
             File.WriteAllText(video, VIDEO);
             string antes = Principal.CfgDir;
@@ -115,7 +108,7 @@ namespace MeldeRia.Pruebas
         [Fact]
         public void OptimizadorAplicaGuardaLaCopiaYRestaura()
         {
-            string cfg = Temporal(), datos = Temporal();
+            string cfg = Sustituto.Temporal(), datos = Sustituto.Temporal();
             string video = Path.Combine(cfg, "video.ini");
             File.WriteAllText(video, VIDEO);
             Directory.CreateDirectory(Path.Combine(cfg, "extension", "state", "lua", "server_script"));
@@ -155,8 +148,8 @@ namespace MeldeRia.Pruebas
         // Controles: cada prueba con su cfg y sus datos, sin volante (es un dispositivo: aquí no hay).
         internal static string Controles_(out string datos)
         {
-            string cfg = Temporal();
-            datos = Temporal();
+            string cfg = Sustituto.Temporal();
+            datos = Sustituto.Temporal();
             File.WriteAllText(Path.Combine(cfg, "controls.ini"), CONTROLES);
             Controles.CfgOverride = cfg; Controles.DatosOverride = datos;
             Controles.DetectarPrueba = () => new List<Controles.Modelo>();
@@ -208,7 +201,7 @@ namespace MeldeRia.Pruebas
         public void ControlesSeExportanEImportanPorSusDialogos()
         {
             string cfg = Controles_(out string datos);
-            string fuera = Path.Combine(Temporal(), "Mis controles.ini");
+            string fuera = Path.Combine(Sustituto.Temporal(), "Mis controles.ini");
             try
             {
                 puente.Mandar("ctl.exportar");

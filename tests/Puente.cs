@@ -42,17 +42,22 @@ namespace MeldeRia.Pruebas
         // Manda sin esperar; Respuesta espera la de ese id.
         public int Mandar(string accion, object datos = null)
         {
-            int id = Ultima = Interlocked.Increment(ref siguiente);
-            entrada.Add(Json.Serialize(new Dictionary<string, object> { { "id", id }, { "accion", accion }, { "datos", datos ?? new Dictionary<string, object>() } }));
+            return Ultima = Escribir(new Dictionary<string, object> { { "accion", accion }, { "datos", datos ?? new Dictionary<string, object>() } });
+        }
+
+        // Una línea de la página con su id nuevo.
+        static int Escribir(Dictionary<string, object> mensaje)
+        {
+            int id = Interlocked.Increment(ref siguiente);
+            mensaje["id"] = id;
+            entrada.Add(Json.Serialize(mensaje));
             return id;
         }
 
         // Un fetch de la página: la respuesta que le da la ventana (estado, motivo, cabeceras, cuerpo en base64).
         public Dictionary<string, object> Traer(string url, string metodo = "GET", object cabeceras = null)
         {
-            int id = Interlocked.Increment(ref siguiente);
-            entrada.Add(Json.Serialize(new Dictionary<string, object> { { "id", id }, { "fetch", url }, { "metodo", metodo }, { "cabeceras", cabeceras ?? new Dictionary<string, object>() } }));
-            return D(Respuesta(id));
+            return D(Respuesta(Escribir(new Dictionary<string, object> { { "fetch", url }, { "metodo", metodo }, { "cabeceras", cabeceras ?? new Dictionary<string, object>() } })));
         }
 
         public object Respuesta(int id, int segundos = 60)

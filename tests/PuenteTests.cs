@@ -14,13 +14,6 @@ namespace MeldeRia.Pruebas
         readonly Puente puente;
         public PuenteTests(Puente p) { puente = p; }
 
-        static string Temporal()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "melderia-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
         [Fact]
         public void ReconexionInicioPoneYQuitaElLauncherDelInicio()
         {
@@ -35,7 +28,7 @@ namespace MeldeRia.Pruebas
         [Fact]
         public void RenEstadoEnseñaFsrYCopiaSinEscribir()
         {
-            string cfg = Temporal();
+            string cfg = Sustituto.Temporal();
             Directory.CreateDirectory(Path.Combine(cfg, "extension"));
             File.WriteAllText(Path.Combine(cfg, "extension", "graphics_adjustments.ini"), "[FSR]\nACTIVE=1\nQUALITY2=0.59\n");
             File.WriteAllText(Path.Combine(cfg, "video.ini.bak-melderia"), "[VIDEO]\n");
@@ -58,7 +51,7 @@ namespace MeldeRia.Pruebas
         [Fact]
         public void TrkLocalYElegirCambianElVehiculoDeLaPartida()
         {
-            string docs = Temporal();
+            string docs = Sustituto.Temporal();
             Vehiculos.DocsPrueba = docs; Vehiculos.SteamPrueba = docs;
             string fich = PartidaBsii.Guardar(docs, "American Truck Simulator", PartidaBsii.Crear());
             var r = D(puente.Pedir("trk.local", new Dictionary<string, object> { { "juego", "ats" } }));
@@ -77,7 +70,7 @@ namespace MeldeRia.Pruebas
         [Fact]
         public void TrkLeeYEscribeUnaPartidaCifrada()
         {
-            string docs = Temporal();
+            string docs = Sustituto.Temporal();
             Vehiculos.DocsPrueba = docs; Vehiculos.SteamPrueba = docs;
             string fich = PartidaBsii.Guardar(docs, "American Truck Simulator", PartidaBsii.Cifrar(PartidaBsii.Crear()));
             Assert.Equal("truck:kenworth.w900", D(puente.Pedir("trk.local", new Dictionary<string, object> { { "juego", "ats" } }))["actual"]);
@@ -90,7 +83,7 @@ namespace MeldeRia.Pruebas
         [Fact]
         public void TrkElegirRechazaSinTocarLaPartida()
         {
-            string docs = Temporal();
+            string docs = Sustituto.Temporal();
             Vehiculos.DocsPrueba = docs; Vehiculos.SteamPrueba = docs;
             string fich = PartidaBsii.Guardar(docs, "American Truck Simulator", PartidaBsii.Crear(trabajo: true));
             byte[] antes = File.ReadAllBytes(fich);

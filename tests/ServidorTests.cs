@@ -104,7 +104,7 @@ namespace MeldeRia.Pruebas
         [Fact]
         public void TrkCocheInstalarRechazaUnFicheroQueNoEsElMod()
         {
-            string docs = Path.Combine(Path.GetTempPath(), "melderia-" + Guid.NewGuid().ToString("N"));
+            string docs = Sustituto.Temporal();
             Directory.CreateDirectory(Path.Combine(docs, "Euro Truck Simulator 2"));
             Vehiculos.DocsPrueba = docs;
             var r = D(puente.Pedir("trk.cocheInstalar", Datos("juego", "ets2")));

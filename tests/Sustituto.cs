@@ -87,6 +87,14 @@ namespace MeldeRia.Pruebas
             foreach (var p in Process.GetProcessesByName("acs")) { p.Kill(); p.WaitForExit(); }
         }
 
+        // Una carpeta nueva y vacía para una prueba.
+        public static string Temporal()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "melderia-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
         public static void Copiar(string origen, string destino)
         {
             Directory.CreateDirectory(destino);
