@@ -107,7 +107,9 @@ namespace MeldeRia.Pruebas
                 Ui.En(() => Todos(p).OfType<Button>().First(b => b.Text.Trim() == "Servidores").PerformClick());
                 Ui.Despues(jugar.PerformClick);
                 Assert.Equal("MeldeRia", Ui.Contestar(DialogResult.Yes));
-                Assert.NotNull(Ui.Esperar(() => File.Exists(Path.Combine(gt86, ".melderia_version")) ? "" : null, 60));
+                // Baja todas las pendientes (hasta que acaben, JUGAR las volvería a ofrecer).
+                Assert.NotNull(Ui.Esperar(() => Filas(Lista(p, "Contenido")).All(f => f[3] == "Instalado") ? "" : null, 60));
+                Assert.True(File.Exists(Path.Combine(gt86, ".melderia_version")));
                 Assert.True(Ui.En(() => Lista(p, "Contenido").Parent.Visible));
                 // Sin Content Manager, ofrece su página.
                 Ui.En(() => Todos(p).OfType<Button>().First(b => b.Text.Trim() == "Servidores").PerformClick());
