@@ -250,6 +250,10 @@ namespace MeldeRia.Pruebas
                 Assert.Equal(new object[] { "tc2", "ats", "ets2" }, juegos.Cast<object>().Select(x => D(x)["id"]).ToArray());
                 string fichero = Path.Combine(dir, "juegos.json");
                 Assert.True(File.Exists(fichero));
+                // Con carátulas: la de ets2 es el header.jpg que sirve el sustituto (no tiene póster), las otras no hay.
+                var caratulas = ((ArrayList)D(puente.Pedir("jue.estado"))["juegos"]).Cast<object>().Select(x => (string)D(x)["caratula"]).ToArray();
+                string cabecera = Path.Combine(Sustituto.Contenido, "steam", "apps", "227300", "header.jpg");
+                Assert.Equal(new[] { "", "", "data:image/jpeg;base64," + Convert.ToBase64String(File.ReadAllBytes(cabecera)) }, caratulas);
                 Assert.StartsWith("no encuentro el lanzador", (string)D(puente.Pedir("jue.lanzar", Datos("id", "tc2")))["error"]);
                 Assert.Equal("ese juego no está en tu lista", D(puente.Pedir("jue.lanzar", Datos("id", "gta")))["error"]);
                 // Añadir el juego de prueba eligiéndolo en su diálogo.

@@ -3,7 +3,8 @@
 // Minecraft son otros programas, así que lo que se baja son paquetes de relleno que hace el
 // sustituto: un zip con un «Content Manager.exe» de relleno, un zip de CSP con su
 // extension/config/data_manifest.ini (SHADERS_PATCH_BUILD) y un dwrite.dll de relleno, y un perfil
-// de Fabric en JSON. Las versiones de CSP salen de contenido/csp/versiones.json.
+// de Fabric en JSON. Las versiones de CSP salen de contenido/csp/versiones.json. También las
+// carátulas de Steam (https://cdn.cloudflare.steamstatic.com), tal cual de contenido/steam/.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -53,6 +54,13 @@ namespace MeldeRia.Sustituto
                 { "arguments", new Dictionary<string, object> { { "game", new string[0] }, { "jvm", new string[0] } } },
                 { "libraries", new[] { new Dictionary<string, object> { { "name", "net.fabricmc:fabric-loader:" + loader } } } },
             });
+        }
+
+        // /steam/apps/<appid>/<fichero>: la imagen de contenido/steam/apps/, 404 si no está.
+        public static Respuesta Caratulas(Peticion p)
+        {
+            string f = Servidor.Fichero(p.Camino.TrimStart('/').Split('/'));
+            return f == null || !p.Camino.StartsWith("/steam/") ? Respuesta.NoHay() : Respuesta.Bytes(File.ReadAllBytes(f), "image/jpeg");
         }
 
         static byte[] ZipDe(Dictionary<string, string> ficheros)

@@ -62,6 +62,7 @@ namespace MeldeRia.Sustituto
             { "acstuff.club", Herramientas.Acstuff },
             { "meta.fabricmc.net", Herramientas.Fabric },
             { "cuenta-club.example", Cuentas.Atender },
+            { "cdn.cloudflare.steamstatic.com", Herramientas.Caratulas },
         };
         static readonly string[] NOMBRES_TLS = { "cuenta-club.example", "acstuff.club", "meta.fabricmc.net", "cdn.cloudflare.steamstatic.com" };
 
