@@ -36,8 +36,7 @@ namespace MeldeRia.Sustituto
             if (c.StartsWith("/lon-api/") && p.Metodo == "POST") return Online.Atender(c.Substring(9), p.Json());
             if (c == "/minecraft/mods.json") return ModsMinecraft();
             // Lo demás, tal cual de contenido/ (nombres de coches, perfil del G29, coches de camiones, mods...).
-            string f = Servidor.Fichero(c.TrimStart('/').Split('/'));
-            return f == null ? Respuesta.NoHay() : Respuesta.Bytes(File.ReadAllBytes(f), f.EndsWith(".json") ? "application/json" : "application/octet-stream");
+            return Servidor.Servir(c, c.EndsWith(".json") ? "application/json" : "application/octet-stream");
         }
 
         // ---- servidores de juego ----

@@ -59,8 +59,7 @@ namespace MeldeRia.Sustituto
         // /steam/apps/<appid>/<fichero>: la imagen de contenido/steam/apps/, 404 si no está.
         public static Respuesta Caratulas(Peticion p)
         {
-            string f = Servidor.Fichero(p.Camino.TrimStart('/').Split('/'));
-            return f == null || !p.Camino.StartsWith("/steam/") ? Respuesta.NoHay() : Respuesta.Bytes(File.ReadAllBytes(f), "image/jpeg");
+            return p.Camino.StartsWith("/steam/") ? Servidor.Servir(p.Camino, "image/jpeg") : Respuesta.NoHay();
         }
 
         static byte[] ZipDe(Dictionary<string, string> ficheros)

@@ -204,6 +204,13 @@ namespace MeldeRia.Sustituto
             return f.StartsWith(raiz) && File.Exists(f) ? f : null;
         }
 
+        // El fichero del contenido en el camino de una URL (/a/b.json), tal cual; 404 si no está.
+        public static Respuesta Servir(string camino, string tipo)
+        {
+            string f = Fichero(camino.TrimStart('/').Split('/'));
+            return f == null ? Respuesta.NoHay() : Respuesta.Bytes(File.ReadAllBytes(f), tipo);
+        }
+
         public static Dictionary<string, JsonElement> LeerJson(params string[] partes)
         {
             string f = Fichero(partes);
