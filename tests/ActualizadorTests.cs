@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace MeldeRia.Pruebas
@@ -11,26 +10,6 @@ namespace MeldeRia.Pruebas
     [Collection("puente")]
     public class ActualizadorTests
     {
-        static string Linea(Process p, int id)
-        {
-            var t = Task.Run(() =>
-            {
-                string l;
-                while ((l = p.StandardOutput.ReadLine()) != null)
-                    if (l.StartsWith("{\"id\":" + id + ",\"datos\"")) return l;
-                return null;
-            });
-            return t.Wait(90000) ? t.Result : null;
-        }
-
-        static object Pedir(Process p, int id, string accion)
-        {
-            p.StandardInput.WriteLine("{\"id\":" + id + ",\"accion\":\"" + accion + "\"}");
-            p.StandardInput.Flush();
-            string l = Linea(p, id);
-            return l == null ? null : Puente.D(Puente.Json.DeserializeObject(l))["datos"];
-        }
-
         [Fact]
         public void BuscaBajaCompruebaYPoneElLauncherNuevo()
         {
@@ -50,13 +29,13 @@ namespace MeldeRia.Pruebas
             var p = Process.Start(psi);
             try
             {
-                Assert.Equal("1.7.5", Puente.D(Pedir(p, 1, "buscarActualizacion"))["version"]);
+                Assert.Equal("1.7.5", Puente.D(ArranqueTests.Preguntar(p, 1, "buscarActualizacion"))["version"]);
                 // Lo que se baja ya no es lo que se anunció: no se pone.
                 File.WriteAllText(Path.Combine(nuevo, "archivos", "LEEME.txt"), "1.7.5 corregida");
-                Assert.Equal("la descarga no coincide con su SHA-256", Puente.D(Pedir(p, 2, "actualizar"))["error"]);
+                Assert.Equal("la descarga no coincide con su SHA-256", Puente.D(ArranqueTests.Preguntar(p, 2, "actualizar"))["error"]);
                 Assert.False(File.Exists(Path.Combine(dir, "LEEME.txt")));
-                Pedir(p, 3, "buscarActualizacion");
-                Assert.Equal(true, Puente.D(Pedir(p, 4, "actualizar"))["ok"]);
+                ArranqueTests.Preguntar(p, 3, "buscarActualizacion");
+                Assert.Equal(true, Puente.D(ArranqueTests.Preguntar(p, 4, "actualizar"))["ok"]);
                 Assert.True(p.WaitForExit(30000), "el launcher viejo no se cerró");
                 Assert.Equal("1.7.5 corregida", File.ReadAllText(Path.Combine(dir, "LEEME.txt")));
             }

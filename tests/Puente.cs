@@ -202,12 +202,9 @@ namespace MeldeRia.Pruebas
         // Espera, atendiendo la ventana, a que la condición dé algo.
         public static T Esperar<T>(Func<T> f, int segundos = 30) where T : class
         {
-            for (DateTime fin = DateTime.Now.AddSeconds(segundos); DateTime.Now < fin; Thread.Sleep(50))
-            {
-                T r = En(f);
-                if (r != null) return r;
-            }
-            return null;
+            T r = null;
+            Sustituto.Esperar(() => (r = En(f)) != null, segundos);
+            return r;
         }
     }
 
