@@ -124,8 +124,9 @@ namespace MeldeRia
             {
                 string url = e.Uri ?? "";
                 // Only the two local hosts load inside the view; every other navigation is
-                // cancelled and sent out.
-                if (url.StartsWith("http://rush.local") || url.StartsWith("http://ac.local")) return;
+                // cancelled and sent out. The prefix ends at the host's slash, so a host whose
+                // name only begins with a local one is sent out too.
+                if (url.StartsWith("http://rush.local/") || url.StartsWith("http://ac.local/")) return;
                 e.Cancel = true;   // lo de fuera, en el navegador de siempre.
                 if (url.StartsWith("acmanager:", StringComparison.OrdinalIgnoreCase)) SteamListo.AbrirCuandoListo(url);
                 else Util.Abrir(url);

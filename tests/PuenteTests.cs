@@ -26,6 +26,19 @@ namespace MeldeRia.Pruebas
         }
 
         [Fact]
+        public void SoloLosHostsLocalesSeAbrenDentro()
+        {
+            var wv = (Microsoft.Web.WebView2.WinForms.WebView2)typeof(RushForm).GetField("wv", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(puente.Ventana);
+            var cancelada = new Dictionary<string, bool>();
+            EventHandler<Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs> mirar = (s, e) => cancelada[e.Uri] = e.Cancel;
+            Ui.En(() => wv.CoreWebView2.NavigationStarting += mirar);
+            try { foreach (string u in new[] { "http://rush.local/index.html", "http://rush.local.example/" }) Ui.En(() => wv.Source = new Uri(u)); }
+            finally { Ui.En(() => wv.CoreWebView2.NavigationStarting -= mirar); }
+            Assert.False(cancelada["http://rush.local/index.html"]);
+            Assert.True(cancelada["http://rush.local.example/"]);
+        }
+
+        [Fact]
         public void RenEstadoEnseñaFsrYCopiaSinEscribir()
         {
             string cfg = Sustituto.Temporal();
