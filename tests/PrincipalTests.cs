@@ -63,6 +63,8 @@ namespace MeldeRia.Pruebas
         {
             foreach (string d in new[] { "cars/melderia_gt86", "cars/melderia_r34", "tracks/melderia_montjuic" })
                 if (Directory.Exists(Path.Combine(Sustituto.Ac, "content", d))) Directory.Delete(Path.Combine(Sustituto.Ac, "content", d), true);
+            // Una instalación que se cortó: la carpeta está, su marca de versión no.
+            Directory.CreateDirectory(Path.Combine(Sustituto.Ac, "content", "tracks", "melderia_montjuic", "ui"));
             var p = Abrir();
             string carIni = Path.Combine(Sustituto.Contenido, "paquetes", "cars", "melderia_r34", "data", "car.ini");
             string antes = File.ReadAllText(carIni);
