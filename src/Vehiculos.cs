@@ -838,7 +838,7 @@ namespace MeldeRia
         static string IdDeModelo(string modelo)
         {
             if (modelo == null || !modelo.StartsWith("alderix.")) return null;
-            return modelo.Substring(7);
+            return modelo.Substring("alderix.".Length);
         }
 
         // Instala el coche en la carpeta de mods del juego. Una sola vez: si ya está con el SHA

@@ -10,7 +10,7 @@ namespace MeldeRia.Pruebas
     // garaje y tres vehículos propios. Cifrada, va en forma ScsC con la clave AES del formato.
     static class PartidaBsii
     {
-        public static byte[] Crear(bool trabajo = false)
+        public static byte[] Crear(bool trabajo = false, string camion = "kenworth.w900")
         {
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms);
@@ -31,7 +31,7 @@ namespace MeldeRia.Pruebas
                 w.Write(new byte[32]); w.Write((byte)0); w.Write((byte)0);
             }
             Vehiculo(w, 20, 30, "<b>TX 123</b>|us", 1500); Vehiculo(w, 21, 31, "CA 9", 80);
-            Accesorio(w, 30, "/def/vehicle/truck/kenworth.w900/data.sii");
+            Accesorio(w, 30, "/def/vehicle/truck/" + camion + "/data.sii");
             Accesorio(w, 31, "/def/vehicle/car/ford.f150/data.sii");
             return ms.ToArray();
         }
@@ -54,10 +54,10 @@ namespace MeldeRia.Pruebas
             }
         }
 
-        // Guarda la partida en Documentos/<juego>/profiles/<perfil>/save/1/game.sii.
-        public static string Guardar(string docs, string juego, byte[] partida)
+        // Guarda la partida en Documentos/<juego>/profiles/<perfil>/save/1/game.sii (el perfil, su nombre en hexadecimal).
+        public static string Guardar(string docs, string juego, byte[] partida, string perfil = "50696c6f746f")
         {
-            string dir = Path.Combine(docs, juego, "profiles", "50696c6f746f", "save", "1");
+            string dir = Path.Combine(docs, juego, "profiles", perfil, "save", "1");
             Directory.CreateDirectory(dir);
             File.WriteAllBytes(Path.Combine(dir, "game.sii"), partida);
             return Path.Combine(dir, "game.sii");

@@ -78,6 +78,12 @@ namespace MeldeRia.Pruebas
             r = D(puente.Pedir("trk.local", new Dictionary<string, object> { { "juego", "ats" } }));
             Assert.Equal("car:ford.f150", r["actual"]);
             Assert.Equal("car", r["modo"]);
+            // En ETS2, el perfil de coches ("Piloto Coche", con el mod) conduce un coche del mod.
+            fich = PartidaBsii.Guardar(docs, "Euro Truck Simulator 2", PartidaBsii.Crear(camion: "alderix.golf"), "50696c6f746f20436f636865");
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(fich), "..", "..", "profile.sii"), "active_mods: 1\nactive_mods[0]: \"melderia_coches|MeldeRia Coches\"\n");
+            var coche = D(D(puente.Pedir("trk.local", new Dictionary<string, object> { { "juego", "ets2" } }))["modCoche"]);
+            Assert.Equal("golf", coche["coche"]);
+            Assert.Equal("Compacto", coche["cocheNombre"]);
         }
 
         [Fact]
