@@ -278,10 +278,13 @@ namespace MeldeRia
                 uint v;
                 if (HidP_GetUsageValue(0, 0x01, 0, (ushort)a[0], out v, d.Pp, rep, sz) != HIDP_STATUS_SUCCESS) continue;
                 int campo = a[0] - 0x30;
-                // Maps the raw value onto 0..1 over the logical range and clamps it. With a range
+                // A signed logical range (negative minimum) comes as a raw field of a[3] bits: its
+                // top bit is the sign, so 0xFFFF in 16 bits reads -1.
+                int x = a[1] < 0 && a[3] > 0 && a[3] < 32 && ((v >> (a[3] - 1)) & 1) != 0 ? (int)v - (1 << a[3]) : (int)v;
+                // Maps the value onto 0..1 over the logical range and clamps it. With a range
                 // of 0..1023, a reading of 512 gives about 0.5. A range with no width always
                 // yields 0.
-                double n = a[2] > a[1] ? Math.Max(0, Math.Min(1, ((int)v - (double)a[1]) / (a[2] - a[1]))) : 0;
+                double n = a[2] > a[1] ? Math.Max(0, Math.Min(1, (x - (double)a[1]) / (a[2] - a[1]))) : 0;
                 if (!hay[campo]) { hay[campo] = true; primero[campo] = n; }
                 else if (Math.Abs(n - primero[campo]) > 0.02) movido[campo] = true;
                 ejes[campo] = n;
