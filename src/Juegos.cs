@@ -197,7 +197,9 @@ namespace MeldeRia
         }
 
         // ---- lista ----
-        static List<Dictionary<string, object>> Leer()
+        // paraGuardar: quien lee para luego guardar no recibe una lista vacía de un juegos.json
+        // ilegible, que la guardaría encima de los juegos que tiene.
+        static List<Dictionary<string, object>> Leer(bool paraGuardar = false)
         {
             try
             {
@@ -209,7 +211,12 @@ namespace MeldeRia
                     if (lista != null) return lista.Where(x => x != null && x.ContainsKey("id") && x.ContainsKey("ruta")).ToList();
                 }
             }
-            catch (Exception e) { Arranque.Log("Juegos: juegos.json ilegible: " + e.Message); return new List<Dictionary<string, object>>(); }
+            catch (Exception e)
+            {
+                Arranque.Log("Juegos: juegos.json ilegible: " + e.Message);
+                if (paraGuardar) throw new InvalidDataException("juegos.json ilegible: " + e.Message);
+                return new List<Dictionary<string, object>>();
+            }
 
             // Primera vez: la lista de fábrica y se guarda.
             var l = Defecto();
@@ -408,7 +415,7 @@ namespace MeldeRia
                 DereferenceLinks = false })   // queremos el .lnk, no lo que apunta
             {
                 if (d.ShowDialog(f) != DialogResult.OK) return new Dictionary<string, object> { { "ok", false } };
-                var l = Leer();
+                var l = Leer(true);
                 string nombre = Path.GetFileNameWithoutExtension(d.FileName);
                 string ext = Path.GetExtension(d.FileName).ToLowerInvariant();
                 l.Add(new Dictionary<string, object> {

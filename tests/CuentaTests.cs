@@ -268,6 +268,13 @@ namespace MeldeRia.Pruebas
                 Assert.Equal(true, D(puente.Pedir("jue.quitar", Datos("id", "ats")))["ok"]);
                 Assert.Equal(false, D(puente.Pedir("jue.quitar", Datos("id", "ats")))["ok"]);
                 Assert.DoesNotContain("\"ats\"", File.ReadAllText(fichero));
+                // Con juegos.json roto (falta una coma), añadir no lo pisa con una lista vacía.
+                string roto = File.ReadAllText(fichero).Replace("},", "}");
+                File.WriteAllText(fichero, roto);
+                puente.Mandar("jue.anadir");
+                Ui.Elegir(Path.Combine(Sustituto.Ac, "acs.exe"));
+                Assert.StartsWith("juegos.json ilegible", (string)D(puente.Respuesta(puente.Ultima))["error"]);
+                Assert.Equal(roto, File.ReadAllText(fichero));
             }
             finally { Sustituto.CerrarJuego(); Juegos.DirOverride = null; Juegos.VinculadoOverride = null; Juegos.SteamLocalOverride = null; }
         }
