@@ -258,10 +258,12 @@ namespace MeldeRia {
             Directory.CreateDirectory(Mc);
             // Solo se toca el perfil del juego: si launcher_profiles no existe se crea
             // con el mínimo, y si existe se abre y se devuelve entero con el nuestro
-            // añadido/actualizado. Así se preserva el resto de perfiles y de opciones.
+            // añadido/actualizado. Así se preserva el resto de perfiles y de opciones; si no se
+            // puede leer, no se toca.
             Dictionary<string, object> lp = null;
             if (File.Exists(ruta))
-                try { lp = Util.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(ruta)); } catch { }
+                try { lp = Util.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(ruta)); }
+                catch (Exception ex) { throw new InvalidDataException("launcher_profiles.json ilegible: " + ex.Message); }
             if (lp == null) lp = new Dictionary<string, object> { { "profiles", new Dictionary<string, object>() }, { "settings", new Dictionary<string, object>() }, { "version", 3 } };
             if (!lp.ContainsKey("profiles") || !(lp["profiles"] is Dictionary<string, object>)) lp["profiles"] = new Dictionary<string, object>();
             var profiles = (Dictionary<string, object>)lp["profiles"];

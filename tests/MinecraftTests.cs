@@ -56,6 +56,13 @@ namespace MeldeRia.Pruebas
             // Otra vez: el perfil de Fabric no se vuelve a escribir ni la copia se pisa.
             Assert.Equal("Todo al día (1 ficheros)", ((ArrayList)D(puente.Pedir("mc.instalar"))["hecho"])[0]);
             Assert.Equal("Listo", D(puente.Pedir("mc.progreso"))["texto"]);
+            // Un launcher_profiles.json que no se puede leer no se pisa (la copia de antes ya está hecha).
+            string lp = Path.Combine(Mc, "launcher_profiles.json");
+            File.WriteAllText(lp, "{\"profiles\":{\"mio\":");
+            var mal = D(puente.Pedir("mc.instalar"));
+            Assert.Equal(false, mal["ok"]);
+            Assert.StartsWith("launcher_profiles.json ilegible", (string)mal["error"]);
+            Assert.Equal("{\"profiles\":{\"mio\":", File.ReadAllText(lp));
         }
 
         [Fact]
