@@ -93,11 +93,13 @@ namespace MeldeRia
         {
             var cfg = Path.Combine(Docs, @"Assetto Corsa\cfg");
             var cmRuta = RutaCM();
+            bool cmProtocolo = false;
+            if (!SinRegistro) using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Classes\acmanager\shell\open\command")) cmProtocolo = k != null;
             return Ok(
                 "ac", ac ?? "",
                 "cfg", Directory.Exists(cfg) && File.Exists(Path.Combine(cfg, "video.ini")),
                 "cmRuta", cmRuta ?? "",
-                "cmProtocolo", !SinRegistro && Registry.CurrentUser.OpenSubKey(@"Software\Classes\acmanager\shell\open\command") != null,
+                "cmProtocolo", cmProtocolo,
                 "g29", VolanteHid.HayG29(),
                 "juego", Controles.JuegoAbierto(),
                 "escribible", ac != null && Escribible(ac),

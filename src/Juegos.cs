@@ -120,8 +120,8 @@ namespace MeldeRia
             var lineas = new List<KeyValuePair<string, string>>();
             try
             {
-                var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
-                string runDir = k == null ? null : k.GetValue("SteamPath") as string;
+                string runDir;
+                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")) runDir = k == null ? null : k.GetValue("SteamPath") as string;
                 if (string.IsNullOrEmpty(runDir)) return lineas;
                 string path = Path.Combine(runDir.Replace('/', '\\'), @"config\loginusers.vdf");
                 if (!File.Exists(path)) return lineas;

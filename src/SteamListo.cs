@@ -82,15 +82,17 @@ namespace MeldeRia
         {
             try
             {
-                RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
-                string e = k == null ? null : k.GetValue("SteamExe") as string;
-                // Registry paths use forward slashes, so they are converted before checking the
-                // file.
-                if (!string.IsNullOrEmpty(e) && File.Exists(e.Replace('/', '\\')))
-                    return Path.GetFullPath(e.Replace('/', '\\'));
-                string p = k == null ? null : k.GetValue("SteamPath") as string;
-                if (!string.IsNullOrEmpty(p) && File.Exists(Path.Combine(p.Replace('/', '\\'), "steam.exe")))
-                    return Path.Combine(Path.GetFullPath(p.Replace('/', '\\')), "steam.exe");
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam"))
+                {
+                    string e = k == null ? null : k.GetValue("SteamExe") as string;
+                    // Registry paths use forward slashes, so they are converted before checking the
+                    // file.
+                    if (!string.IsNullOrEmpty(e) && File.Exists(e.Replace('/', '\\')))
+                        return Path.GetFullPath(e.Replace('/', '\\'));
+                    string p = k == null ? null : k.GetValue("SteamPath") as string;
+                    if (!string.IsNullOrEmpty(p) && File.Exists(Path.Combine(p.Replace('/', '\\'), "steam.exe")))
+                        return Path.Combine(Path.GetFullPath(p.Replace('/', '\\')), "steam.exe");
+                }
             }
             catch { }
             foreach (string r in new[] { @"C:\Program Files (x86)\Steam\steam.exe", @"C:\Program Files\Steam\steam.exe" })
