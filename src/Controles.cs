@@ -660,9 +660,11 @@ namespace MeldeRia
                 return;
             }
             string real = Path.Combine(Cfg, f);
-            if (File.Exists(real) && File.ReadAllText(real) == texto) return;
-            Copia(real, DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-            File.WriteAllText(real, texto, utf8);
+            if (!File.Exists(real) || File.ReadAllText(real) != texto)
+            {
+                Copia(real, DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+                File.WriteAllText(real, texto, utf8);
+            }
             try { File.Delete(Path.Combine(Pend, f)); } catch { }
         }
 
