@@ -181,6 +181,7 @@ namespace MeldeRia
             // With no list, nothing changes, including the on/off mark.
             if (!File.Exists(Lista)) return Res(false, "No hay nada que restaurar");
             int n = 0;
+            var fallan = new List<string>();
             foreach (var linea in File.ReadAllLines(Lista))
             {
                 var partes = linea.Split('|');
@@ -192,7 +193,13 @@ namespace MeldeRia
                     if (partes[1] == "NUEVO") { if (File.Exists(partes[0])) File.Delete(partes[0]); }
                     else if (File.Exists(partes[1])) { File.Copy(partes[1], partes[0], true); n++; }
                 }
-                catch (Exception ex) { Asistente.Log("restaurar " + partes[0] + ": " + ex.Message); }
+                catch (Exception ex) { Asistente.Log("restaurar " + partes[0] + ": " + ex.Message); fallan.Add(linea); }
+            }
+            // A copy that failed keeps its line, so that original can still be restored next time.
+            if (fallan.Count > 0)
+            {
+                File.WriteAllLines(Lista, fallan, new System.Text.UTF8Encoding(false));
+                return Res(false, "No se pudo restaurar: " + string.Join(", ", fallan.Select(l => Path.GetFileName(l.Split('|')[0]))));
             }
             // Deleting the list makes the next Aplicar take fresh backups of the restored files.
             File.Delete(Lista);
@@ -206,8 +213,8 @@ namespace MeldeRia
         // aplica o restaura lo que se pidió con el juego abierto
         public static void AplicarPendiente()
         {
-            // On failure the pending file is deleted, so a failing action is not retried on every
-            // call.
+            // On failure, thrown or answered, the pending file is deleted, so a failing action is
+            // not retried on every call.
             try
             {
                 // If the game is still open, the pending file is kept for a later call.
@@ -215,7 +222,8 @@ namespace MeldeRia
                 var accion = File.ReadAllText(Pendiente).Trim();
                 // Any text other than "restaurar" runs Aplicar. Only "aplicar-muybajo" picks the
                 // lowest level.
-                if (accion == "restaurar") Restaurar(); else Aplicar(accion == "aplicar-muybajo");
+                var r = accion == "restaurar" ? Restaurar() : Aplicar(accion == "aplicar-muybajo");
+                if (!(bool)r["ok"]) File.Delete(Pendiente);
             }
             catch (Exception ex) { Asistente.Log("optimizar pendiente: " + ex.Message); try { File.Delete(Pendiente); } catch { } }
         }
