@@ -393,7 +393,7 @@ namespace MeldeRia
 
                     // ── Tope de espera ──
                     if (seg() >= maxSeg)
-                        return R(false, "tiempo", "Steam no ha terminado de iniciar sesión en " + (maxSeg/60 >= 1 ? (maxSeg/60).ToString()+" min" : maxSeg.ToString()+" s") + ". Inicia sesión en Steam y vuelve a pulsar JUGAR.", abiertoPorMi);
+                        return R(false, "tiempo", "Steam no ha terminado de iniciar sesión en " + (maxSeg/60 >= 1 ? (maxSeg/60.0).ToString("0.#")+" min" : maxSeg.ToString()+" s") + ". Inicia sesión en Steam y vuelve a pulsar JUGAR.", abiertoPorMi);
 
                     est = Estado();
                     // The process is back, so any time counted as missing starts over.
