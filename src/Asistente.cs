@@ -342,7 +342,7 @@ namespace MeldeRia
             catch (Exception e)
             {
                 // Se deja como estaba: una instalación a medias de CSP no arranca AC.
-                Log("fallo al descomprimir CSP, se deja como estaba: " + e.Message);
+                Log("fallo al descomprimir CSP, se vuelve a lo de antes: " + e.Message);
                 try
                 {
                     if (Directory.Exists(extDir)) Directory.Delete(extDir, true);
@@ -350,7 +350,7 @@ namespace MeldeRia
                     if (File.Exists(dll)) File.Delete(dll);
                     if (copiaDll != null) File.Move(copiaDll, dll);
                 }
-                catch { }
+                catch (Exception e2) { Log("no se pudo dejar como estaba (copias: " + (copiaExt ?? "-") + ", " + (copiaDll ?? "-") + "): " + e2.Message); }
                 return Mal("No se pudo instalar CSP: " + e.Message);
             }
             try { File.Delete(zip); } catch { }
