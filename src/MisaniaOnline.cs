@@ -106,7 +106,7 @@ namespace MeldeRia
                         var buf = new byte[len];
                         v.ReadArray(16, buf, 0, len);
                         if (v.ReadInt32(8) != s1) continue;   // cambio mientras leia
-                        if (s1 != seqAnterior) { seqAnterior = s1; seqCambio = DateTime.UtcNow; }
+                        lock (candado) if (s1 != seqAnterior) { seqAnterior = s1; seqCambio = DateTime.UtcNow; }
                         var d = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(buf));
                         d["sin_cambios_s"] = Math.Round((DateTime.UtcNow - seqCambio).TotalSeconds, 1);
                         return d;
