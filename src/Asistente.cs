@@ -153,7 +153,7 @@ namespace MeldeRia
             using (var http = new HttpClient())
             {
                 http.Timeout = TimeSpan.FromMinutes(30);
-                http.DefaultRequestHeaders.UserAgent.ParseAdd("MISANIA-RUSH/1.7.4");
+                http.DefaultRequestHeaders.UserAgent.ParseAdd("MISANIA-RUSH/" + Arranque.VERSION);
                 for (var intento = 1; intento <= 3; intento++)
                 {
                     // Reanuda donde se quedó aunque sea un intento nuevo.

@@ -34,7 +34,7 @@ namespace MeldeRia {
                 if (http == null) {
                     try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12; } catch {}
                     http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-                    http.DefaultRequestHeaders.UserAgent.ParseAdd("MISANIA-RUSH/1.7.4");
+                    http.DefaultRequestHeaders.UserAgent.ParseAdd("MISANIA-RUSH/" + Arranque.VERSION);
                 }
                 return http;
             }
@@ -210,7 +210,7 @@ namespace MeldeRia {
         private static HttpClient httpAdmin;
         private static HttpClient HttpAdmin {
             get {
-                if (httpAdmin == null) { var _ = Http; httpAdmin = new HttpClient { Timeout = TimeSpan.FromMinutes(3) }; httpAdmin.DefaultRequestHeaders.UserAgent.ParseAdd("MISANIA-RUSH/1.7.4"); }
+                if (httpAdmin == null) { var _ = Http; httpAdmin = new HttpClient { Timeout = TimeSpan.FromMinutes(3) }; httpAdmin.DefaultRequestHeaders.UserAgent.ParseAdd("MISANIA-RUSH/" + Arranque.VERSION); }
                 return httpAdmin;
             }
         }
@@ -300,7 +300,7 @@ namespace MeldeRia {
                 await System.Threading.Tasks.Task.Delay(3000);
                 if (sondeo != miSondeo) return;
                 try {
-                    var r = await Llamar(HttpMethod.Post, "disp/esperar", new Dictionary<string, object>{ { "sondeo", miSondeo }, { "launcher", "1.7.4" }, { "nombre", "MISANIA RUSH" } }, false);
+                    var r = await Llamar(HttpMethod.Post, "disp/esperar", new Dictionary<string, object>{ { "sondeo", miSondeo }, { "launcher", Arranque.VERSION }, { "nombre", "MISANIA RUSH" } }, false);
                     string estado = r.ContainsKey("estado") ? Convert.ToString(r["estado"]) : "";
                     if (estado == "esperando") continue;   // sigue esperando
                     sondeo = null;
@@ -360,7 +360,7 @@ namespace MeldeRia {
                     { "items", items },
                     { "csp", estado.ContainsKey("csp") ? estado["csp"] : 0 },
                     { "cm", estado.ContainsKey("cm") && Convert.ToBoolean(estado["cm"]) },
-                    { "launcher", "1.7.4" },
+                    { "launcher", Arranque.VERSION },
                     { "piloto", PilotoLocal() }
                 };
                 if (ajustesLocales != null) cuerpo["ajustes"] = ajustesLocales; // favoritos pendientes

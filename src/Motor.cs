@@ -203,7 +203,7 @@ namespace MeldeRia
         public Dictionary<string, object> Estado()
         {
             var o = new Dictionary<string, object>();
-            o["version"] = "1.7.4";
+            o["version"] = Arranque.VERSION;
             o["ac"] = Ac ?? "";
             o["config"] = Config;
             var su = SteamUsuario(); o["nombrePc"] = su.Item2 ?? Environment.UserName; o["steamid"] = su.Item1 ?? "";

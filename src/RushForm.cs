@@ -150,7 +150,7 @@ namespace MeldeRia
                     { e.Response = c.Environment.CreateWebResourceResponse(null, 204, "No Content", "Access-Control-Allow-Origin: http://rush.local\r\nAccess-Control-Allow-Methods: GET\r\nAccess-Control-Allow-Headers: Range"); return; }
                     if (e.Request.Method != "GET")
                     { e.Response = c.Environment.CreateWebResourceResponse(null, 405, "Method Not Allowed", ""); return; }
-                    var req = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + 47630 + u.PathAndQuery);
+                    var req = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + Kn5Servidor.PUERTO + u.PathAndQuery);
                     req.Headers.TryAddWithoutValidation("Origin", "http://rush.local");
                     string rango = null;
                     // If reading the header fails, rango stays null and the request is sent

@@ -552,7 +552,7 @@ namespace MeldeRia
                     var t0 = DateTime.UtcNow;
                     // Polls once a second for up to 180 s. Once a session appears, it waits
                     // another 4 s before opening the URL.
-                    while ((DateTime.UtcNow - t0).TotalSeconds < 180 && !B(Estado(), "sesion"))
+                    while ((DateTime.UtcNow - t0).TotalSeconds < ESPERA_MAX_SEG && !B(Estado(), "sesion"))
                         await Task.Delay(1000);
                     if (B(Estado(), "sesion"))
                     {

@@ -67,8 +67,8 @@ namespace MeldeRia
             CreateHandle(cp);
             var rid = new[]
             {
-                new RAWINPUTDEVICE { UsagePage = 0x01, Usage = 0x04, Flags = 0x100, Target = Handle },
-                new RAWINPUTDEVICE { UsagePage = 0x01, Usage = 0x05, Flags = 0x100, Target = Handle }
+                new RAWINPUTDEVICE { UsagePage = 0x01, Usage = 0x04, Flags = RIDEV_INPUTSINK, Target = Handle },
+                new RAWINPUTDEVICE { UsagePage = 0x01, Usage = 0x05, Flags = RIDEV_INPUTSINK, Target = Handle }
             };
             // Dispose unregisters only when this registration succeeded.
             abierto = RegisterRawInputDevices(rid, 2, (uint)Marshal.SizeOf(typeof(RAWINPUTDEVICE)));
@@ -130,8 +130,8 @@ namespace MeldeRia
                 // unset.
                 var rid = new[]
                 {
-                    new RAWINPUTDEVICE { UsagePage = 0x01, Usage = 0x04, Flags = 0x00000001 },
-                    new RAWINPUTDEVICE { UsagePage = 0x01, Usage = 0x05, Flags = 0x00000001 }
+                    new RAWINPUTDEVICE { UsagePage = 0x01, Usage = 0x04, Flags = RIDEV_REMOVE },
+                    new RAWINPUTDEVICE { UsagePage = 0x01, Usage = 0x05, Flags = RIDEV_REMOVE }
                 };
                 RegisterRawInputDevices(rid, 2, (uint)Marshal.SizeOf(typeof(RAWINPUTDEVICE)));
                 abierto = false;
@@ -241,10 +241,10 @@ namespace MeldeRia
             // hdr is the raw input header size for this process's pointer size; the HID payload
             // starts right after it.
             uint sz = 0, hdr = (uint)(8 + 2 * IntPtr.Size);
-            GetRawInputData(lparam, 0x10000003, IntPtr.Zero, ref sz, hdr);
+            GetRawInputData(lparam, RID_INPUT, IntPtr.Zero, ref sz, hdr);
             if (sz == 0 || sz > 65536) return;
             var buf = new byte[sz];
-            if (GetRawInputData(lparam, 0x10000003, buf, ref sz, hdr) != sz) return;
+            if (GetRawInputData(lparam, RID_INPUT, buf, ref sz, hdr) != sz) return;
             if (BitConverter.ToUInt32(buf, 0) != 2) return; // RIM_TYPEHID
             // The device handle follows the two 32-bit header fields and is pointer sized.
             IntPtr h = IntPtr.Size == 8 ? new IntPtr(BitConverter.ToInt64(buf, 8)) : new IntPtr(BitConverter.ToInt32(buf, 8));
