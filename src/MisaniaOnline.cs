@@ -188,7 +188,7 @@ namespace MeldeRia
                 {
                     string txt = await r.Content.ReadAsStringAsync().ConfigureAwait(false);
                     var resp = Json.Deserialize<Dictionary<string, object>>(txt);
-                    return resp ?? (object)Error("HTTP " + (int)r.StatusCode);
+                    return resp ?? Error("HTTP " + (int)r.StatusCode);
                 }
             }
             catch (Exception e) { return Error("sin conexion con el servidor (" + e.GetBaseException().Message + ")"); }

@@ -167,7 +167,7 @@ namespace MeldeRia
                     foreach (var h in resp.Content.Headers) if (h.Key == "Content-Type" || h.Key == "Content-Range") cabeceras.Append(h.Key).Append(": ").Append(string.Join(",", h.Value)).Append("\r\n");
                     cabeceras.Append("Accept-Ranges: bytes\r\nCache-Control: no-store");
                     // The status is passed through, so a 206 for a range request stays 206.
-                    e.Response = c.Environment.CreateWebResourceResponse(new System.IO.MemoryStream(cuerpo), (int)resp.StatusCode, resp.ReasonPhrase ?? "", cabeceras.ToString());
+                    e.Response = c.Environment.CreateWebResourceResponse(new MemoryStream(cuerpo), (int)resp.StatusCode, resp.ReasonPhrase ?? "", cabeceras.ToString());
                 }
                 catch (Exception exKn5)
                 {
@@ -277,7 +277,7 @@ namespace MeldeRia
                 {
                     case "perfil":
                         // In check mode, the profile isn't applied, but the page still gets ok.
-                        r = comprobar ? (object)new Dictionary<string, object> { { "ok", true } } : motor.Perfil(Convert.ToString(datos["nombre"]));
+                        r = comprobar ? new Dictionary<string, object> { { "ok", true } } : motor.Perfil(Convert.ToString(datos["nombre"]));
                         break;
                     case "restaurar":
                         r = motor.Restaurar();
@@ -302,7 +302,7 @@ namespace MeldeRia
                             // Progress events carry the request's id so the page can match them.
                             // The final reply is sent separately at the end.
                             string e = await Actualizador.Aplicar(Actualizador.Ultima, (h, t) => Enviar(new Dictionary<string, object> { { "id", id }, { "evento", "progreso" }, { "datos", new Dictionary<string, object> { { "hecho", h }, { "total", t } } } }));
-                            r = e == null ? (object)new Dictionary<string, object> { { "ok", true } } : new Dictionary<string, object> { { "ok", false }, { "error", e } };
+                            r = e == null ? new Dictionary<string, object> { { "ok", true } } : new Dictionary<string, object> { { "ok", false }, { "error", e } };
                         }
                         break;
 
@@ -351,7 +351,7 @@ namespace MeldeRia
                         r = await Motor.Detalles(Convert.ToString(datos["ip"]), Convert.ToInt32(datos["http"]));
                         break;
                     case "jugar":
-                        r = comprobar ? (object)new Dictionary<string, object> { { "ok", false }, { "error", "modo comprobación" } } : await motor.Jugar(datos);
+                        r = comprobar ? new Dictionary<string, object> { { "ok", false }, { "error", "modo comprobación" } } : await motor.Jugar(datos);
                         break;
                     case "estado":
                         r = motor.Estado();
@@ -411,16 +411,16 @@ namespace MeldeRia
                         else if (accion.StartsWith("ren."))
                             r = Rendimiento.Accion(accion, datos, motor.Ac);
                         else if (accion.StartsWith("trk."))
-                            r = comprobar && accion != "trk.local" ? (Dictionary<string, object>)new Dictionary<string, object> { { "ok", false }, { "error", "modo comprobación" } }
+                            r = comprobar && accion != "trk.local" ? new Dictionary<string, object> { { "ok", false }, { "error", "modo comprobación" } }
                                 : await Camiones.Accion(accion, datos);
                         else if (accion.StartsWith("lon."))
-                            r = comprobar && accion != "lon.estado" ? (Dictionary<string, object>)new Dictionary<string, object> { { "ok", false }, { "error", "modo comprobación" } }
+                            r = comprobar && accion != "lon.estado" ? new Dictionary<string, object> { { "ok", false }, { "error", "modo comprobación" } }
                                 : await MisaniaOnline.Accion(accion, datos);
                         else if (accion.StartsWith("mc."))
-                            r = comprobar && accion != "mc.local" && accion != "mc.progreso" ? (Dictionary<string, object>)new Dictionary<string, object> { { "ok", false }, { "error", "modo comprobación" } }
+                            r = comprobar && accion != "mc.local" && accion != "mc.progreso" ? new Dictionary<string, object> { { "ok", false }, { "error", "modo comprobación" } }
                                 : await Minecraft.Accion(accion, datos);
                         else if (accion.StartsWith("steam."))
-                            r = comprobar && accion != "steam.estado" ? (Dictionary<string, object>)new Dictionary<string, object> { { "ok", false }, { "error", "modo comprobación" } }
+                            r = comprobar && accion != "steam.estado" ? new Dictionary<string, object> { { "ok", false }, { "error", "modo comprobación" } }
                                 : await SteamListo.Accion(accion, datos, d => Enviar(new Dictionary<string, object> { { "id", id }, { "evento", "steam" }, { "datos", d } }));
                         break;
                 }

@@ -279,7 +279,7 @@ namespace MeldeRia
                     // An enum value becomes its name when the definition lists it, otherwise its
                     // number as text. Comparisons against "truck" or "car" depend on the name
                     // being present.
-                    case 0x37: uint e = u32(); string eo; return c.Ord != null && c.Ord.TryGetValue(e, out eo) ? (object)eo : (object)e.ToString();
+                    case 0x37: uint e = u32(); string eo; return c.Ord != null && c.Ord.TryGetValue(e, out eo) ? eo : e.ToString();
                 }
                 int z;
                 if (FIJO.TryGetValue(t, out z))
@@ -1635,7 +1635,7 @@ namespace MeldeRia
                 string propio = PerfilPropio(carpetaDocs);
                 // With no car profile, asking for the car is an error, but asking for the normal
                 // profile needs no change.
-                if (propio == null) return coche ? Err("Primero elige tu coche: hay que preparar su perfil.") : (object)new Dictionary<string, object> { { "ok", true }, { "cambiado", false } };
+                if (propio == null) return coche ? Err("Primero elige tu coche: hay que preparar su perfil.") : new Dictionary<string, object> { { "ok", true }, { "cambiado", false } };
                 if (JuegoAbierto(proceso)) return Err("El juego está abierto: no se puede cambiar el perfil con el que arranca.");
                 // los demás perfiles de la cuenta
                 List<string> hermanos = TodosLosPerfiles(appid, carpetaDocs).Where(d => !string.Equals(d, propio, StringComparison.OrdinalIgnoreCase)).ToList();
