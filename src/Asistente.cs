@@ -217,7 +217,7 @@ namespace MeldeRia
 
             progreso(new Dictionary<string, object> { { "fase", "Descomprimiendo…" } });
             string exe = null;
-            using (var z = System.IO.Compression.ZipFile.OpenRead(zip))
+            using (var z = ZipFile.OpenRead(zip))
             {
                 var raiz = z.Entries.FirstOrDefault(x => x.Name.Equals("Content Manager.exe", StringComparison.OrdinalIgnoreCase));
                 if (raiz == null) { File.Delete(zip); return Mal("El zip de Content Manager no trae «Content Manager.exe» (vuelve a intentarlo)"); }
@@ -319,7 +319,7 @@ namespace MeldeRia
 
             // Se comprueba que el zip es el de CSP y se lee su build.
             int buildZip;
-            using (var z = System.IO.Compression.ZipFile.OpenRead(zip))
+            using (var z = ZipFile.OpenRead(zip))
             {
                 var mani = z.GetEntry("extension/config/data_manifest.ini");
                 if (mani == null || z.GetEntry("dwrite.dll") == null) { File.Delete(zip); return Mal("El zip de CSP no es el esperado: reintenta"); }

@@ -10,8 +10,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-using MeldeRia;
-
 namespace MeldeRia
 {
     /// <summary>

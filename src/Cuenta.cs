@@ -16,8 +16,8 @@ namespace MeldeRia {
     internal static class Cuenta {
         public const string WEB = "https://cuenta-club.example";
         private const string API = "https://cuenta-club.example/cuenta-api/";
-        private static readonly System.Text.RegularExpressions.Regex RE_ID =
-            new System.Text.RegularExpressions.Regex("^[A-Za-z0-9._\\-]{1,100}$");
+        private static readonly Regex RE_ID =
+            new Regex("^[A-Za-z0-9._\\-]{1,100}$");
         // Entropía fija del DPAPI: es un ancla para reconocer el fichero con el MISMO usuario.
         // No es un secreto; la protección del fichero es la del usuario actual.
         private static readonly byte[] ENTROPIA = System.Text.Encoding.UTF8.GetBytes("MISANIA RUSH cuenta v1");
@@ -28,12 +28,12 @@ namespace MeldeRia {
         private static string Fichero { get { return Path.Combine(Datos, "cuenta.dat"); } }
         private static string FichPeticion { get { return Path.Combine(Datos, "peticion.json"); } }
 
-        private static System.Net.Http.HttpClient http;
-        private static System.Net.Http.HttpClient Http {
+        private static HttpClient http;
+        private static HttpClient Http {
             get {
                 if (http == null) {
                     try { System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12; } catch {}
-                    http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+                    http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
                     http.DefaultRequestHeaders.UserAgent.ParseAdd("MISANIA-RUSH/" + Arranque.VERSION);
                 }
                 return http;
@@ -91,8 +91,8 @@ namespace MeldeRia {
                 case "cta.estado":    return Estado();
                 case "cta.codigo":    return await PedirCodigo();
                 case "cta.cancelar":  sondeo = null; return true;
-                case "cta.abrirWeb":  Util.Abrir(Cuenta.WEB + "/vincular"); return true;
-                case "cta.abrirPerfil": Util.Abrir(Cuenta.WEB + "/perfil"); return true;
+                case "cta.abrirWeb":  Util.Abrir(WEB + "/vincular"); return true;
+                case "cta.abrirPerfil": Util.Abrir(WEB + "/perfil"); return true;
                 case "cta.desvincular": return await Desvincular();
                 case "cta.sincronizar": return await Sincronizar();
                 case "cta.perfil": return await Perfil();
@@ -205,8 +205,8 @@ namespace MeldeRia {
         }
 
         // --- consola de servidores ---
-        private static readonly System.Text.RegularExpressions.Regex RE_ADMIN =
-            new System.Text.RegularExpressions.Regex("^(servicios|acciones|servicio|aplicar|config|config\\?servidor=[a-z0-9_]{1,20}|log\\?servidor=[a-z0-9_]{1,20}|carga|carga\\?servidor=[a-z0-9_]{1,20}|usuarios)$");
+        private static readonly Regex RE_ADMIN =
+            new Regex("^(servicios|acciones|servicio|aplicar|config|config\\?servidor=[a-z0-9_]{1,20}|log\\?servidor=[a-z0-9_]{1,20}|carga|carga\\?servidor=[a-z0-9_]{1,20}|usuarios)$");
         private static HttpClient httpAdmin;
         private static HttpClient HttpAdmin {
             get {
@@ -225,7 +225,7 @@ namespace MeldeRia {
             bool conCuerpo = d.ContainsKey("cuerpo") && d["cuerpo"] != null;
             try {
                 using (var req = new HttpRequestMessage(conCuerpo ? HttpMethod.Post : HttpMethod.Get, WEB + "/api/admin/" + ruta)) {
-                    if (conCuerpo) req.Content = new System.Net.Http.StringContent(Util.Json.Serialize(d["cuerpo"]), System.Text.Encoding.UTF8, "application/json");
+                    if (conCuerpo) req.Content = new StringContent(Util.Json.Serialize(d["cuerpo"]), System.Text.Encoding.UTF8, "application/json");
                     req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Convert.ToString(datos["token"]));
                     req.Headers.Add("X-Requested-With", "LR");
                     // aplicar y carga tardan más: les damos margen.
@@ -264,8 +264,8 @@ namespace MeldeRia {
         }
 
         private static async Task<Dictionary<string, object>> Llamar(HttpMethod m, string ruta, object cuerpo, bool conToken) {
-            using (var req = new System.Net.Http.HttpRequestMessage(m, API + ruta)) {
-                if (cuerpo != null) req.Content = new System.Net.Http.StringContent(Util.Json.Serialize(cuerpo), System.Text.Encoding.UTF8, "application/json");
+            using (var req = new HttpRequestMessage(m, API + ruta)) {
+                if (cuerpo != null) req.Content = new StringContent(Util.Json.Serialize(cuerpo), System.Text.Encoding.UTF8, "application/json");
                 if (conToken) req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Convert.ToString(datos["token"]));
                 using (var resp = await Http.SendAsync(req)) {
                     string txt = await resp.Content.ReadAsStringAsync();
@@ -288,7 +288,7 @@ namespace MeldeRia {
                 sondeoCaduca = DateTime.Now.AddSeconds(Convert.ToInt32(r["caduca_en"]) - 5);
                 string miSondeo = sondeo;
                 _ = Esperar(miSondeo);
-                return new Dictionary<string, object> { { "ok", true }, { "codigo", r["codigo"] }, { "url", Cuenta.WEB + "/vincular" }, { "caduca_en", r["caduca_en"] } };
+                return new Dictionary<string, object> { { "ok", true }, { "codigo", r["codigo"] }, { "url", WEB + "/vincular" }, { "caduca_en", r["caduca_en"] } };
             } catch (Exception e) {
                 return new Dictionary<string, object> { { "ok", false }, { "error", "sin conexión con el servidor: " + e.Message } };
             }
@@ -297,7 +297,7 @@ namespace MeldeRia {
         private static async Task Esperar(string miSondeo) {
             // Se pregunta cada 3 s hasta que el código se confirme, caduque o se cancele.
             while (sondeo == miSondeo && DateTime.Now < sondeoCaduca) {
-                await System.Threading.Tasks.Task.Delay(3000);
+                await Task.Delay(3000);
                 if (sondeo != miSondeo) return;
                 try {
                     var r = await Llamar(HttpMethod.Post, "disp/esperar", new Dictionary<string, object>{ { "sondeo", miSondeo }, { "launcher", Arranque.VERSION }, { "nombre", "MISANIA RUSH" } }, false);

@@ -362,8 +362,8 @@ namespace MeldeRia
             string ruta = Convert.ToString(j["ruta"]);
             // "args" is used only when it is a list. A plain string is ignored and the game starts
             // without arguments.
-            var args = j.ContainsKey("args") && j["args"] is System.Collections.IEnumerable && !(j["args"] is string)
-                ? ((System.Collections.IEnumerable)j["args"]).Cast<object>().Select(Convert.ToString).ToList()
+            var args = j.ContainsKey("args") && j["args"] is IEnumerable && !(j["args"] is string)
+                ? ((IEnumerable)j["args"]).Cast<object>().Select(Convert.ToString).ToList()
                 : new List<string>();
             string resto = string.Join(" ", args.Select(Q));
             string ext = Path.GetExtension(ruta).ToLowerInvariant();

@@ -216,7 +216,7 @@ namespace MeldeRia
             o["recomendado"] = Util.RecomendadoPc(gpu, ram);
             o["perfilPendiente"] = Config.ContainsKey("perfilPendiente") ? Config["perfilPendiente"] : null;
             // ¿Existe el manejador de links acmanager:// (Content Manager)?
-            using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Classes\\acmanager\\shell\\open\\command")) o["cm"] = k != null;
+            using (var k = Registry.CurrentUser.OpenSubKey("Software\\Classes\\acmanager\\shell\\open\\command")) o["cm"] = k != null;
             o["actualizacionLauncher"] = versionNueva;
             o["actualizacion"] = Actualizador.Ultima;
             o["reconexionInicio"] = Actualizador.ReconexionActiva();

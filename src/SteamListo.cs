@@ -229,7 +229,7 @@ namespace MeldeRia
             }
             finally
             {
-                try { if (ventanas != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(ventanas); }
+                try { if (ventanas != null) Marshal.ReleaseComObject(ventanas); }
                 catch { }
             }
         }

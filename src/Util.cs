@@ -301,7 +301,7 @@ namespace MeldeRia
                 // Nothing is done while the game or Content Manager is running; the check only
                 // applies once both are closed.
                 if (Process.GetProcessesByName("acs").Length > 0 || Process.GetProcessesByName("Content Manager").Length > 0) return;
-                string race = Util.Documentos("Assetto Corsa\\cfg\\race.ini");
+                string race = Documentos("Assetto Corsa\\cfg\\race.ini");
                 if (!File.Exists(race)) return;
                 DateTime tocado = File.GetLastWriteTime(race);
                 // Acts only when race.ini was written within the last 90 seconds and is newer than
@@ -309,9 +309,9 @@ namespace MeldeRia
                 if ((DateTime.Now - tocado).TotalSeconds > 90 || tocado <= ultimaReconexion) return;  // solo si AC acaba de reescribirlo
                 // Rejoins only when the file shows a restart of a remote session on this
                 // community's server. Offline races and other servers are ignored.
-                if (Util.LeerIni(race, "RESTART", "ACTIVE") != "1" || Util.LeerIni(race, "REMOTE", "ACTIVE") != "1" || Util.LeerIni(race, "REMOTE", "SERVER_IP") != "203.0.113.10") return;
+                if (LeerIni(race, "RESTART", "ACTIVE") != "1" || LeerIni(race, "REMOTE", "ACTIVE") != "1" || LeerIni(race, "REMOTE", "SERVER_IP") != "203.0.113.10") return;
                 ultimaReconexion = tocado;
-                SteamListo.AbrirCuandoListo("acmanager://race/online/join?ip=203.0.113.10&httpPort=" + Util.LeerIni(race, "REMOTE", "SERVER_HTTP_PORT"));
+                SteamListo.AbrirCuandoListo("acmanager://race/online/join?ip=203.0.113.10&httpPort=" + LeerIni(race, "REMOTE", "SERVER_HTTP_PORT"));
             }
             catch { }
         }

@@ -1594,7 +1594,7 @@ namespace MeldeRia
         }
 
         // save_time del perfil: el juego preselecciona al arrancar el perfil con el valor mayor.
-        static readonly System.Text.RegularExpressions.Regex RE_SAVE_TIME = new System.Text.RegularExpressions.Regex(@"(?m)^([ \t]*save_time:[ \t]*)(\d+)");
+        static readonly Regex RE_SAVE_TIME = new Regex(@"(?m)^([ \t]*save_time:[ \t]*)(\d+)");
         /// <summary>
         /// null when profile.sii is missing, unreadable, or has no numeric save_time.
         /// </summary>

@@ -396,21 +396,21 @@ namespace MeldeRia
         }
 
         // Estado directo del dispositivo elegido: como lo pinta la app.
-        public System.Collections.Generic.Dictionary<string, object> Estado()
+        public Dictionary<string, object> Estado()
         {
-            var ej = new System.Collections.Generic.Dictionary<string, object>();
-            var mov = new System.Collections.Generic.List<object>();
+            var ej = new Dictionary<string, object>();
+            var mov = new List<object>();
             // Only axes that have reported at least once appear, rounded to three decimals.
             for (int i = 0; i < 8; i++) if (hay[i])
             {
                 ej[i.ToString()] = Math.Round(ejes[i], 3);
                 if (movido[i]) mov.Add(i);
             }
-            var bt = new System.Collections.Generic.List<object>();
+            var bt = new List<object>();
             for (int i = 0; i < 63; i++) if ((botones & (1L << i)) != 0) bt.Add(i);
             var mod = modeloElegido;
             // elegido is only ever set to a handle already in disp, so this lookup finds it.
-            return new System.Collections.Generic.Dictionary<string, object> {
+            return new Dictionary<string, object> {
                 {"ok", abierto}, {"nombre", nombre}, {"conectado", elegido != IntPtr.Zero},
                 {"tipo", mod != null ? mod.Tipo : ""}, {"familia", mod != null ? mod.Familia : ""},
                 {"hayHat", elegido != IntPtr.Zero && disp[elegido].Hat},
