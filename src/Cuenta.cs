@@ -286,8 +286,7 @@ namespace MeldeRia {
                 if ((int)r["_status"] != 200) return new Dictionary<string, object> { { "ok", false }, { "error", r.ContainsKey("error") ? r["error"] : "no se pudo pedir el código" } };
                 sondeo = Convert.ToString(r["sondeo"]);
                 sondeoCaduca = DateTime.Now.AddSeconds(Convert.ToInt32(r["caduca_en"]) - 5);
-                string miSondeo = sondeo;
-                _ = Esperar(miSondeo);
+                _ = Esperar(sondeo);
                 return new Dictionary<string, object> { { "ok", true }, { "codigo", r["codigo"] }, { "url", WEB + "/vincular" }, { "caduca_en", r["caduca_en"] } };
             } catch (Exception e) {
                 return new Dictionary<string, object> { { "ok", false }, { "error", "sin conexión con el servidor: " + e.Message } };

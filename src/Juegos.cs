@@ -298,14 +298,12 @@ namespace MeldeRia
                 // The id is reduced to filename-safe characters. Ids such as "a b" and "a_b" end
                 // up sharing one cached cover.
                 string id = Regex.Replace(Convert.ToString(j["id"]), @"[^A-Za-z0-9_-]", "_");
-                object c = j.ContainsKey("caratula") ? j["caratula"] : "";
-                string propia = Convert.ToString(c);
+                string propia = Convert.ToString(j.ContainsKey("caratula") ? j["caratula"] : "");
                 string f = null;
                 if (propia != "" && File.Exists(propia)) f = propia;
                 else
                 {
-                    object o = j.ContainsKey("steam_appid") ? j["steam_appid"] : "";
-                    string appid = Convert.ToString(o);
+                    string appid = Convert.ToString(j.ContainsKey("steam_appid") ? j["steam_appid"] : "");
                     // The cache is keyed by id, not appid. Changing steam_appid keeps the old
                     // cover until this file is deleted.
                     string cache = Path.Combine(Caratulas, id + ".jpg");

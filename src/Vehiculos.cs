@@ -578,8 +578,7 @@ namespace MeldeRia
                     r["modo"] = modo;
                     r["trabajo"] = trabajo;
                     // vehículo asignado actual
-                    string mo;
-                    string tipoM = null; mo = Modelo(s, vidTruck, out tipoM);
+                    string mo = Modelo(s, vidTruck, out string tipoM);
                     r["actual"] = mo == null ? "" : (tipoM + ":" + mo);
                     r["actualNombre"] = NombreModelo(tipoM, mo);
                     // tus vehículos: dentro del juego solo se elige entre los que ya tienes
@@ -588,7 +587,7 @@ namespace MeldeRia
                         { Tuple.Create("cars", "car"), Tuple.Create("trucks", "truck") })
                     foreach (object vo in (pj[sec.Item1] as List<object>) ?? new List<object>())
                     {
-                        string tp = null, mod = Modelo(s, Convert.ToString(vo), out tp);
+                        string mod = Modelo(s, Convert.ToString(vo), out _);
                         if (mod == null) continue;
                         string clave = sec.Item2 + ":" + mod;
                         // The same type and model is listed once; the first vehicle found supplies
@@ -725,9 +724,8 @@ namespace MeldeRia
                 string destino = null;
                 if (tipo == "car")
                 {
-                    string tp; 
                     foreach (string vo in (pj["cars"] as List<object>) ?? new List<object>())
-                        if (Modelo(s, vo, out tp) == modelo) { destino = vo; break; }
+                        if (Modelo(s, vo, out _) == modelo) { destino = vo; break; }
                     if (destino == null) return "ERROR No tienes ese coche en tu partida: cómpralo en un concesionario de coches del juego.";
                     // The third own vehicle and the assigned slot must both point to the car, or
                     // the re-parse check below fails.
@@ -738,7 +736,7 @@ namespace MeldeRia
                 {
                     // camión: el de tu primer vehículo propio
                     destino = Convert.ToString(a0["vehicle"] ?? "");
-                    string _a; if (string.IsNullOrEmpty(destino) || Modelo(s, destino, out _a) != modelo)
+                    if (string.IsNullOrEmpty(destino) || Modelo(s, destino, out _) != modelo)
                         return "ERROR Ese camión no es el tuyo (los de tus garajes los llevan tus conductores): cámbialo en el juego.";
                     poner(player, "vehicle", IdBytes(destino));
                     // The truck is parked where the player's assigned slot says, with city and
@@ -924,8 +922,7 @@ namespace MeldeRia
             Bloque pj = s.Bloques.First(x => x.Tipo == "player");
             Bloque av;
             if (!s.PorId.TryGetValue(Convert.ToString(pj["assigned_vehicles"] ?? ""), out av)) return null;
-            string tipo;
-            return Modelo(s, Convert.ToString(av["vehicle"] ?? ""), out tipo);
+            return Modelo(s, Convert.ToString(av["vehicle"] ?? ""), out _);
         }
 
         // Por qué no se puede poner el coche en esta partida (null = se puede).
