@@ -85,8 +85,8 @@ namespace MeldeRia
                     }
                 }
                 catch { }
-            var carpeta = Path.Combine(CmDir, "Content Manager.exe");
-            return File.Exists(carpeta) ? carpeta : null;
+            var exe = Path.Combine(CmDir, "Content Manager.exe");
+            return File.Exists(exe) ? exe : null;
         }
 
         static Dictionary<string, object> Estado(string ac)

@@ -8,8 +8,8 @@ namespace MeldeRia
     // Lectura/escritura de INI preservando comentarios y el resto del archivo.
     internal class Ini
     {
-        private readonly List<string> l;
-        private Ini(List<string> lineas) { l = lineas; }
+        private readonly List<string> lineas;
+        private Ini(List<string> lineas) { this.lineas = lineas; }
 
         public static Ini Cargar(string ruta)
         {
@@ -30,7 +30,7 @@ namespace MeldeRia
 
         public IEnumerable<string> Secciones()
         {
-            return l.Select(NombreSec).Where(s => s != null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            return lineas.Select(NombreSec).Where(s => s != null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         // Línea de inicio (y fin exclusivo) del bloque de una sección; -1 si no existe.
@@ -38,12 +38,12 @@ namespace MeldeRia
         {
             // Only the first header with this name counts; a later repeat of the section is never
             // read or edited.
-            return l.FindIndex(x => string.Equals(NombreSec(x), sec, StringComparison.OrdinalIgnoreCase));
+            return lineas.FindIndex(x => string.Equals(NombreSec(x), sec, StringComparison.OrdinalIgnoreCase));
         }
         private int Fin(int ini)
         {
             int i = ini + 1;
-            while (i < l.Count && NombreSec(l[i]) == null) i++;
+            while (i < lineas.Count && NombreSec(lineas[i]) == null) i++;
             return i;
         }
 
@@ -68,7 +68,7 @@ namespace MeldeRia
             if (ini < 0) return d;
             for (int i = ini + 1, fin = Fin(ini); i < fin; i++)
             {
-                string s = l[i].Trim();
+                string s = lineas[i].Trim();
                 if (s.StartsWith(";") || !s.Contains("=")) continue;
                 string k = s.Substring(0, s.IndexOf('=')).Trim();
                 string v = s.Substring(s.IndexOf('=') + 1);
@@ -85,19 +85,19 @@ namespace MeldeRia
             int ini = Inicio(sec);
             if (ini < 0)
             {
-                while (l.Count > 0 && l[l.Count - 1].Trim() == "") l.RemoveAt(l.Count - 1);
-                l.Add("");
-                l.Add("[" + sec + "]");
-                l.Add(clave + "=" + valor);
+                while (lineas.Count > 0 && lineas[lineas.Count - 1].Trim() == "") lineas.RemoveAt(lineas.Count - 1);
+                lineas.Add("");
+                lineas.Add("[" + sec + "]");
+                lineas.Add(clave + "=" + valor);
                 return;
             }
             int fin = Fin(ini);
             for (int i = ini + 1; i < fin; i++)
-                if (EsClave(l[i], clave, out _)) { l[i] = clave + "=" + valor; return; }
+                if (EsClave(lineas[i], clave, out _)) { lineas[i] = clave + "=" + valor; return; }
             // añadir al final de la sección, antes de líneas vacías
             int pos = fin;
-            while (pos > ini + 1 && l[pos - 1].Trim() == "") pos--;
-            l.Insert(pos, clave + "=" + valor);
+            while (pos > ini + 1 && lineas[pos - 1].Trim() == "") pos--;
+            lineas.Insert(pos, clave + "=" + valor);
         }
 
         public void Borrar(string sec, string clave)
@@ -107,7 +107,7 @@ namespace MeldeRia
             // Walks backwards so RemoveAt never shifts a line that has not been checked yet. Every
             // copy of the key in the section is removed.
             for (int i = Fin(ini) - 1; i > ini; i--)
-                if (EsClave(l[i], clave, out _)) l.RemoveAt(i);
+                if (EsClave(lineas[i], clave, out _)) lineas.RemoveAt(i);
         }
 
         public string Texto()
@@ -115,7 +115,7 @@ namespace MeldeRia
             // Lines are joined with CRLF, and one terminator is added unless the last line is
             // already empty. So DeTexto("a\r\n") gives ["a", ""] and comes back as "a\r\n" without
             // gaining a second line break.
-            return string.Join("\r\n", l) + (l.Count > 0 && l[l.Count - 1] != "" ? "\r\n" : "");
+            return string.Join("\r\n", lineas) + (lineas.Count > 0 && lineas[lineas.Count - 1] != "" ? "\r\n" : "");
         }
     }
 }

@@ -97,16 +97,16 @@ namespace MeldeRia
             // 2) La cuenta marcada con MostRecent en loginusers.vdf.
             // 3) Si solo una recuerda entrar sola (AutoLogin), ésa.
             // 4) Si no, la de timestamp más reciente.
-            var lineas = BloquesVdf();
+            var bloques = BloquesVdf();
             Func<string, string, bool> tiene = (b, k) =>
                 Regex.IsMatch(b, "\"" + k + "\"\\s*\"1\"", RegexOptions.IgnoreCase);
-            string id = lineas.Where(x => tiene(x.Value, "MostRecent")).Select(x => x.Key).FirstOrDefault();
+            string id = bloques.Where(x => tiene(x.Value, "MostRecent")).Select(x => x.Key).FirstOrDefault();
             if (id != null) return id;
-            var autologin = lineas.Where(x => tiene(x.Value, "AutoLogin")).Select(x => x.Key).ToList();
+            var autologin = bloques.Where(x => tiene(x.Value, "AutoLogin")).Select(x => x.Key).ToList();
             // If several accounts have AutoLogin set, the choice falls through to the timestamp.
             if (autologin.Count == 1) return autologin[0];
             // A block without a timestamp sorts last. An empty file list gives null.
-            return lineas.OrderByDescending(x =>
+            return bloques.OrderByDescending(x =>
             {
                 var m = Regex.Match(x.Value, "\"timestamp\"\\s*\"(\\d+)\"", RegexOptions.IgnoreCase);
                 return m.Success ? long.Parse(m.Groups[1].Value) : 0L;
@@ -117,21 +117,21 @@ namespace MeldeRia
         // aparición.
         public static List<KeyValuePair<string, string>> BloquesVdf()
         {
-            var lineas = new List<KeyValuePair<string, string>>();
+            var bloques = new List<KeyValuePair<string, string>>();
             try
             {
-                string runDir;
-                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")) runDir = k == null ? null : k.GetValue("SteamPath") as string;
-                if (string.IsNullOrEmpty(runDir)) return lineas;
-                string path = Path.Combine(runDir.Replace('/', '\\'), @"config\loginusers.vdf");
-                if (!File.Exists(path)) return lineas;
+                string steam;
+                using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")) steam = k == null ? null : k.GetValue("SteamPath") as string;
+                if (string.IsNullOrEmpty(steam)) return bloques;
+                string vdf = Path.Combine(steam.Replace('/', '\\'), @"config\loginusers.vdf");
+                if (!File.Exists(vdf)) return bloques;
                 // Only flat blocks keyed by a 17-digit id starting with 7656119 are matched. A
                 // block with nested braces is skipped.
-                foreach (Match b in Regex.Matches(File.ReadAllText(path), @"""(7656119\d{10})""\s*\{([^{}]*)\}"))
-                    lineas.Add(new KeyValuePair<string, string>(b.Groups[1].Value, b.Groups[2].Value));
+                foreach (Match b in Regex.Matches(File.ReadAllText(vdf), @"""(7656119\d{10})""\s*\{([^{}]*)\}"))
+                    bloques.Add(new KeyValuePair<string, string>(b.Groups[1].Value, b.Groups[2].Value));
             }
             catch { }
-            return lineas;
+            return bloques;
         }
 
         // Nombre con el que el cliente guarda esa SteamID64 en PersonaName.
@@ -192,8 +192,8 @@ namespace MeldeRia
             }
             catch { }
 
-            bool sid = confirmado ?? false;
-            return Tuple.Create(sid, sid ? "" : "servidor");
+            bool confirmada = confirmado ?? false;
+            return Tuple.Create(confirmada, confirmada ? "" : "servidor");
         }
 
         // ---- lista ----
@@ -431,9 +431,9 @@ namespace MeldeRia
             var l = Leer();
             // Every entry with that id is removed. The file is rewritten only if something
             // matched.
-            int antes = l.RemoveAll(x => Convert.ToString(x["id"]) == id);
-            if (antes > 0) Guardar(l);
-            return new Dictionary<string, object> { { "ok", antes > 0 } };
+            int quitados = l.RemoveAll(x => Convert.ToString(x["id"]) == id);
+            if (quitados > 0) Guardar(l);
+            return new Dictionary<string, object> { { "ok", quitados > 0 } };
         }
 
         static Dictionary<string, object> Error(string t)

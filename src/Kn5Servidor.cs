@@ -206,21 +206,21 @@ internal static class Kn5Servidor
         }
         if (metodo != "GET") { Enviar(s, 405, cors, null, "text/plain", new byte[0], true); return false; }
 
-        string ruta2 = ruta, query = "";
+        string camino = ruta, query = "";
         int qm = ruta.IndexOf('?');
-        if (qm >= 0) { ruta2 = ruta.Substring(0, qm); query = ruta.Substring(qm + 1); }
+        if (qm >= 0) { camino = ruta.Substring(0, qm); query = ruta.Substring(qm + 1); }
         var q = ParsearQuery(query);
         var js = new System.Web.Script.Serialization.JavaScriptSerializer();
 
         // ---- endpoints de la web (no requieren permiso: solo dicen si está o no instalado) ----
-        if (ruta2 == "/ping")
+        if (camino == "/ping")
         {
             // Answers without permission, giving only whether the game folder was found and
             // whether this origin is approved.
             Json(s, cors, js.Serialize(new Dictionary<string, object> { { "ok", true }, { "v", 1 }, { "ac", carsDir != null }, { "permiso", OrigenConPermiso(origen) } }), cerrar);
             return !cerrar;
         }
-        if (ruta2 == "/permiso")
+        if (camino == "/permiso")
         {
             // La web llama aquí: si este origen no tiene permiso, se pregunta (UNA vez, recordado
             // en disco). La llamada se queda esperando hasta contestar; si no hay a quién
@@ -254,7 +254,7 @@ internal static class Kn5Servidor
         if (!OrigenConPermiso(origen)) { Enviar(s, 403, cors, null, "application/json", Encoding.UTF8.GetBytes("{\"error\":\"permiso\"}"), cerrar); return !cerrar; }
         if (carsDir == null) { Enviar(s, 404, cors, null, "application/json", Encoding.UTF8.GetBytes("{\"error\":\"sin juego\"}"), cerrar); return !cerrar; }
 
-        if (ruta2 == "/coches")   // ?ids=a,b,c -> { id: {kn5:[{f,tam}],skins:[..]} }
+        if (camino == "/coches")   // ?ids=a,b,c -> { id: {kn5:[{f,tam}],skins:[..]} }
         {
             var res = new Dictionary<string, object>();
             string ids; q.TryGetValue("ids", out ids);
@@ -266,13 +266,13 @@ internal static class Kn5Servidor
                 if (++n > 64) break;
                 // NOMBRE allows dots, so ".." is checked separately.
                 if (!NOMBRE.IsMatch(id) || id.Contains("..")) continue;
-                string ruta3 = Dentro(Path.Combine(carsDir, id));
-                if (ruta3 == null || !Directory.Exists(ruta3)) continue;
+                string carpetaCoche = Dentro(Path.Combine(carsDir, id));
+                if (carpetaCoche == null || !Directory.Exists(carpetaCoche)) continue;
                 var kn5 = new List<object>();
-                foreach (string f in Directory.GetFiles(ruta3, "*.kn5", SearchOption.TopDirectoryOnly))
+                foreach (string f in Directory.GetFiles(carpetaCoche, "*.kn5", SearchOption.TopDirectoryOnly))
                     kn5.Add(new Dictionary<string, object> { { "f", Path.GetFileName(f) }, { "tam", new FileInfo(f).Length } });
                 var skins = new List<string>();
-                string carpeta = Path.Combine(ruta3, "skins");
+                string carpeta = Path.Combine(carpetaCoche, "skins");
                 if (Directory.Exists(carpeta))
                     foreach (string sk in Directory.GetDirectories(carpeta))
                     {
@@ -287,7 +287,7 @@ internal static class Kn5Servidor
             Json(s, cors, js.Serialize(res), cerrar);
             return !cerrar;
         }
-        if (ruta2 == "/skin")   // ?id=coche&s=skin -> [{f,tam}]  (la previsualización reutiliza /f)
+        if (camino == "/skin")   // ?id=coche&s=skin -> [{f,tam}]  (la previsualización reutiliza /f)
         {
             string id; q.TryGetValue("id", out id);
             string sk; q.TryGetValue("s", out sk);
@@ -308,9 +308,9 @@ internal static class Kn5Servidor
             Json(s, cors, js.Serialize(res), cerrar);
             return !cerrar;
         }
-        if (ruta2.StartsWith("/f/"))   // /f/<coche>/<fichero> (solo .kn5) o /f/<coche>/skins/<skin>/<imagen>
+        if (camino.StartsWith("/f/"))   // /f/<coche>/<fichero> (solo .kn5) o /f/<coche>/skins/<skin>/<imagen>
         {
-            string[] partes = ruta2.Substring(3).Split('/');
+            string[] partes = camino.Substring(3).Split('/');
             // Each segment is unescaped after splitting on '/', so an encoded %2F becomes a '/'
             // inside one segment, which NOMBRE then rejects.
             for (int i = 0; i < partes.Length; i++) partes[i] = Uri.UnescapeDataString(partes[i]);
@@ -334,13 +334,13 @@ internal static class Kn5Servidor
             return !cerrar;
         }
 
-        if (ruta2.StartsWith("/d/"))   // conductor: /d/<fichero>.kn5 (solo raíz, solo .kn5)
+        if (camino.StartsWith("/d/"))   // conductor: /d/<fichero>.kn5 (solo raíz, solo .kn5)
         {
-            string fich = Uri.UnescapeDataString(ruta2.Substring(3));
+            string fich = Uri.UnescapeDataString(camino.Substring(3));
             // Viven en content\driver, fuera de carsDir.
             string carpeta = carsDir == null ? null
                 : Path.GetFullPath(Path.Combine(carsDir, "..", "driver"));
-            string dentro2 = null;
+            string conductor = null;
             if (carpeta != null && Valido(fich) && fich.IndexOf('/') < 0 && fich.IndexOf('\\') < 0 &&
                 Path.GetExtension(fich).ToLowerInvariant() == ".kn5")
                 try
@@ -350,11 +350,11 @@ internal static class Kn5Servidor
                     // subfolders.
                     if (candidato.StartsWith(carpeta + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
                         Path.GetDirectoryName(candidato).Equals(carpeta, StringComparison.OrdinalIgnoreCase))
-                        dentro2 = candidato;
+                        conductor = candidato;
                 }
-                catch { dentro2 = null; }
-            if (dentro2 == null || !File.Exists(dentro2)) { Enviar(s, 404, cors, null, "text/plain", new byte[0], cerrar); return !cerrar; }
-            ServirFichero(s, cors, dentro2, Cab(d, "Range"), cerrar);
+                catch { conductor = null; }
+            if (conductor == null || !File.Exists(conductor)) { Enviar(s, 404, cors, null, "text/plain", new byte[0], cerrar); return !cerrar; }
+            ServirFichero(s, cors, conductor, Cab(d, "Range"), cerrar);
             return !cerrar;
         }
         Enviar(s, 404, cors, null, "text/plain", new byte[0], cerrar);

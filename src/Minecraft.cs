@@ -110,13 +110,13 @@ namespace MeldeRia {
                 r["version"] = m["minecraft"];
                 r["perfil"] = File.Exists(Path.Combine(Mc, "versions", id, id + ".json")) && PerfilExiste();
 
-                int faltan = 0, total = 0;
+                int faltan = 0, mods = 0;
                 foreach (var mod in Mods(m)) {
-                    total++;
+                    mods++;
                     var f = new FileInfo(RutaJuego(Convert.ToString(mod["carpeta"]), Convert.ToString(mod["fichero"])));
                     if (!f.Exists || f.Length != Convert.ToInt64(mod["tamano"])) faltan++;
                 }
-                r["mods"] = total; r["faltan"] = faltan;
+                r["mods"] = mods; r["faltan"] = faltan;
                 r["instalado"] = (bool)r["perfil"] && faltan == 0;
             } catch (Exception ex) { r["error"] = ex.Message; }
             return r;

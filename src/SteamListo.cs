@@ -50,11 +50,11 @@ namespace MeldeRia
             if (!OpenProcessToken(proceso, TOKEN_QUERY, out token)) return null;
             try
             {
-                int out0, largo;
+                int elevacion, largo;
                 // TokenElevation fills one DWORD; nonzero means elevated. null means the token
                 // could not be read.
-                return GetTokenInformation(token, TokenElevation, out out0,
-                    sizeof(int), out largo) ? (out0 != 0 ? 1 : 0) : (int?)null;
+                return GetTokenInformation(token, TokenElevation, out elevacion,
+                    sizeof(int), out largo) ? (elevacion != 0 ? 1 : 0) : (int?)null;
             }
             finally { CloseHandle(token); }
         }
@@ -147,11 +147,11 @@ namespace MeldeRia
             }
             catch { }
             int elev = st == null ? 0 : ElevadoProceso(st.Id);
-            bool yoe = YoElevado();
+            bool yoElevado = YoElevado();
             // An unreadable Steam elevation (-1) also counts as a conflict. The reverse case,
             // where we are elevated and Steam is not, is not a conflict here; LanzarSinElevar
             // covers it.
-            bool conflicto = st != null && !yoe && elev != 0;
+            bool conflicto = st != null && !yoElevado && elev != 0;
             return new Dictionary<string, object> {
                 { "instalado", SteamExe() != null },
                 { "abierto", st != null },
@@ -161,7 +161,7 @@ namespace MeldeRia
                 { "webhelper", web },
                 { "sesion", st != null && activeUser != 0 && (regPid == 0 || todos.Any(p => p.Id == regPid)) },
                 { "elevadoSteam", elev },       // 1 si Steam corre como admin, 0 no, -1 ilegible
-                { "yoElevado", yoe },
+                { "yoElevado", yoElevado },
                 { "conflicto", conflicto }      // Steam no es de nuestro nivel: Steam y el juego no se entienden
             };
         }

@@ -1550,12 +1550,12 @@ namespace MeldeRia
                 Directory.CreateDirectory(carpeta);
                 foreach (string f in Directory.GetFiles(origen.Perfil))
                 {
-                    string abc = Path.GetFileName(f);
+                    string archivo = Path.GetFileName(f);
                     // profile.sii is written separately. profile.bak.sii and this launcher's
                     // backup and temporary files are not copied.
-                    if (abc.Equals("profile.sii", StringComparison.OrdinalIgnoreCase) || abc.Equals("profile.bak.sii", StringComparison.OrdinalIgnoreCase)
-                        || abc.EndsWith(".antes-misania", StringComparison.OrdinalIgnoreCase) || abc.EndsWith(".misania-tmp", StringComparison.OrdinalIgnoreCase)) continue;
-                    File.WriteAllBytes(Path.Combine(temp, abc), LeerFichero(f));
+                    if (archivo.Equals("profile.sii", StringComparison.OrdinalIgnoreCase) || archivo.Equals("profile.bak.sii", StringComparison.OrdinalIgnoreCase)
+                        || archivo.EndsWith(".antes-misania", StringComparison.OrdinalIgnoreCase) || archivo.EndsWith(".misania-tmp", StringComparison.OrdinalIgnoreCase)) continue;
+                    File.WriteAllBytes(Path.Combine(temp, archivo), LeerFichero(f));
                 }
                 // Los ajustes (controls.sii, config*.cfg, gearbox_layout_*.sii) se copian en su versión
                 // más reciente de entre todas las raíces donde esté el perfil de origen.
@@ -1572,8 +1572,8 @@ namespace MeldeRia
                 File.WriteAllText(Path.Combine(temp, "profile.sii"), profile, new UTF8Encoding(false));
                 foreach (string f in Directory.GetFiles(origen.Carpeta))
                 {
-                    string abc = Path.GetFileName(f); if (abc.EndsWith(".antes-misania", StringComparison.OrdinalIgnoreCase) || abc.EndsWith(".misania-tmp", StringComparison.OrdinalIgnoreCase)) continue;
-                    File.WriteAllBytes(Path.Combine(carpeta, abc), LeerFichero(f));
+                    string archivo = Path.GetFileName(f); if (archivo.EndsWith(".antes-misania", StringComparison.OrdinalIgnoreCase) || archivo.EndsWith(".misania-tmp", StringComparison.OrdinalIgnoreCase)) continue;
+                    File.WriteAllBytes(Path.Combine(carpeta, archivo), LeerFichero(f));
                 }
                 // El juego puede haberse abierto mientras se preparaba: no se crea el perfil.
                 if (JuegoAbierto(proceso)) { Directory.Delete(temp, true); return Err("Se ha abierto " + nombreJuego + " mientras se preparaba el perfil: no se ha creado."); }
