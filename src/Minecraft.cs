@@ -38,9 +38,9 @@ namespace MeldeRia {
                     Directory.CreateDirectory(Juego); Util.Abrir(Juego);
                     return new Dictionary<string, object> { { "ok", true } };
                 case "mc.jugar": {
-                    var ok = await Instalar();
-                    var d2 = ok as Dictionary<string, object>;
-                    if (d2 == null || !(d2["ok"] is bool) || !(bool)d2["ok"]) return ok;
+                    var instalacion = await Instalar();
+                    var resultado = instalacion as Dictionary<string, object>;
+                    if (resultado == null || !(resultado["ok"] is bool) || !(bool)resultado["ok"]) return instalacion;
                     // IP al portapapeles (por si tiene un launcher alternativo) y abrir.
                     var copiado = Copiar(IP);
                     var abierto = AbrirLauncher();
@@ -49,7 +49,7 @@ namespace MeldeRia {
                         // (Microsoft Store / Xbox); lo demás ya queda bajado y preparado.
                         return new Dictionary<string, object> { { "ok", false }, { "error", "No encuentro el Minecraft Launcher oficial. Instálalo (Microsoft Store / Xbox) y vuelve a pulsar JUGAR." }, { "tienda", true } };
                     }
-                    return new Dictionary<string, object> { { "ok", true }, { "copiado", copiado }, { "abierto", abierto }, { "hecho", d2["hecho"] } };
+                    return new Dictionary<string, object> { { "ok", true }, { "copiado", copiado }, { "abierto", abierto }, { "hecho", resultado["hecho"] } };
                 }
                 default: return new Dictionary<string, object> { { "ok", false }, { "error", "accion desconocida" } };
             }

@@ -99,14 +99,14 @@ namespace MeldeRia
                     if (v.ReadInt32(0) != 0x4E4F4C4C || v.ReadInt32(4) != 1) return null;
                     for (int i = 0; i < 5; i++)
                     {
-                        int s1 = v.ReadInt32(8);
-                        if ((s1 & 1) == 1) { Thread.Sleep(2); continue; }
+                        int seq = v.ReadInt32(8);
+                        if ((seq & 1) == 1) { Thread.Sleep(2); continue; }
                         int len = v.ReadInt32(12);
                         if (len <= 0 || len > 8192) return null;
                         var buf = new byte[len];
                         v.ReadArray(16, buf, 0, len);
-                        if (v.ReadInt32(8) != s1) continue;   // cambio mientras leia
-                        lock (candado) if (s1 != seqAnterior) { seqAnterior = s1; seqCambio = DateTime.UtcNow; }
+                        if (v.ReadInt32(8) != seq) continue;   // cambio mientras leia
+                        lock (candado) if (seq != seqAnterior) { seqAnterior = seq; seqCambio = DateTime.UtcNow; }
                         var d = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(buf));
                         d["sin_cambios_s"] = Math.Round((DateTime.UtcNow - seqCambio).TotalSeconds, 1);
                         return d;

@@ -738,7 +738,7 @@ namespace MeldeRia
         private Tuple<string, string> SteamUsuario()
         {
             // The active Steam id from Juegos wins; loginusers.vdf is only a fallback.
-            try { string sid0 = Juegos.SteamIdActivo(); if (sid0 != null) return Tuple.Create(sid0, Juegos.NombreSteam(sid0)); } catch { }
+            try { string steamid = Juegos.SteamIdActivo(); if (steamid != null) return Tuple.Create(steamid, Juegos.NombreSteam(steamid)); } catch { }
             try
             {
                 var rk = Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam");

@@ -501,9 +501,9 @@ namespace MeldeRia
             string[] p = modelo.Split(new char[] { '.' }, 2);
             // An unknown make is capitalised, and the rest is uppercased with '_' turned into
             // spaces. For example, "foo.bar_x" gives "Foo BAR X".
-            string m2; if (!mk.TryGetValue(p[0], out m2)) m2 = p[0].Length > 0 ? char.ToUpper(p[0][0]) + p[0].Substring(1) : p[0];
+            string marca; if (!mk.TryGetValue(p[0], out marca)) marca = p[0].Length > 0 ? char.ToUpper(p[0][0]) + p[0].Substring(1) : p[0];
             string co = p.Length > 1 ? p[1].Replace('_', ' ').ToUpperInvariant() : "";
-            return (m2 + " " + co).Trim();
+            return (marca + " " + co).Trim();
         }
 
         static string Matricula(Bsii s, string vid)
